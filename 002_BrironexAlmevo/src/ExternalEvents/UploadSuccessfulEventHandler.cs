@@ -1,0 +1,45 @@
+using Autodesk.Revit.UI;
+using Brironex.Almevo.ExternalEvents;
+using Brironex.Almevo.Mixpanel;
+using Brironex.Almevo.UI;
+using Brironex.Almevo.User;
+using System;
+using System.Diagnostics;
+using System.Windows.Interop;
+
+namespace Brironex.Almevo.ExternalEvents
+{
+    /// <summary>
+    /// Shows the success dialog and, once the user closes it, raises the view thumbnail export
+    /// event.
+    /// </summary>
+    class UploadSuccessfulEventHandler : IExternalEventHandler
+    {
+        ExternalEvent externalEvent;
+
+        public void Execute(UIApplication app)
+        {
+            ExportViewThumbnailEventHandler uploadSuccessfulEventHandler = new ExportViewThumbnailEventHandler();
+            externalEvent = ExternalEvent.Create(uploadSuccessfulEventHandler);
+            ShowSuccessfulWindowModalUI();
+        }
+
+        public string GetName()
+        {
+            return "Upload Successful";
+        }
+
+        void ShowSuccessfulWindowModalUI()
+        {
+            UploadSuccessful m_UploadSuccessful = new UploadSuccessful();
+            IntPtr hwnd = Process.GetCurrentProcess().MainWindowHandle;
+            WindowInteropHelper wih = new WindowInteropHelper(m_UploadSuccessful);
+            wih.Owner = hwnd;
+            m_UploadSuccessful.ShowInTaskbar = false;
+            // ShowDialog blocks, so the next event is raised only after the dialog is closed.
+            m_UploadSuccessful.ShowDialog();
+
+            externalEvent.Raise();
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using RestSharp;
+using Brironex.Almevo.WebResponse;
+using System.Collections.Generic;
+
+namespace Brironex.Almevo.WebRequest
+{
+    /// <summary>
+    /// Asks whether the current org and project may accept a model upload. The result is
+    /// deserialised into CanUploadResponse and handed to OnRequestComplete.
+    /// </summary>
+    class CanUploadRequest : BaseGetRequest<CanUploadRequest, CanUploadResponse>
+    {
+        static string API_TOKEN = "api_token=";
+
+        public override Dictionary<string, string> GetHeaders()
+        {
+            return null;
+        }
+
+        public override Dictionary<string, string> GetParameters()
+        {
+            return null;
+        }
+
+        public override string GetRelativeURI()
+        {
+            var userData = User.UserData.Instance;
+            // The token travels in the query string, e.g.
+            // api/v1/org/7/project/12/model_upload_available?api_token=abc. Values are
+            // concatenated without URL encoding.
+            var uri = "api/v1/org/" + userData.GetOrgID() + "/project/" 
+                + userData.GetProjectID() + "/model_upload_available?"
+                + API_TOKEN + User.UserData.Instance.m_ApiToken;
+            return uri;
+        }
+
+        protected override void HandleResponse(CanUploadResponse data)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Brironex.Upload
+{
+    class TestUpload
+    {
+		static void Main(string[] args)
+		{
+			SentioUploadManager man = new SentioUploadManager();
+			// Blocks until done; the remote key ends with user.png.
+			man.Upload(@"D:\UnityPlayGround\RevitPlugin\Sentio\Resources\user.png");
+		}
+
+         
+    }
+}
