@@ -4,7 +4,7 @@ namespace Brironex.Upload
     {
 		static void Main(string[] args)
 		{
-			SentioUploadManager man = new SentioUploadManager();
+			AlmevoUploadManager man = new AlmevoUploadManager();
 			// Blocks until done; the remote key ends with user.png.
 			man.Upload(@"D:\UnityPlayGround\RevitPlugin\Sentio\Resources\user.png");
 		}

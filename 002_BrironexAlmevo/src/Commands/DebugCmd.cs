@@ -78,7 +78,7 @@ namespace Brironex.Almevo.Commands
             try
             {
                 logger.Debug("Native model uploading to AWS:{0}", fileToUpload);
-                SentioUploadManager manager = new SentioUploadManager();
+                AlmevoUploadManager manager = new AlmevoUploadManager();
                 bool status = false;
                 // The status stays false even when the upload succeeds.
                 manager.MultipartUpload(fileToUpload, true);

@@ -14,7 +14,7 @@ using System.IO;
 
 namespace Brironex.Upload
 {
-    public class SentioUploadManager
+    public class AlmevoUploadManager
     {
 		const bool DEBUG = false;
 		const string ACCESS_KEY = "YOUR_ACCESS_KEY";
@@ -27,7 +27,7 @@ namespace Brironex.Upload
 		static IAmazonS3 client;
 		static RegionEndpoint REGION = RegionEndpoint.USEast1;
 
-		public SentioUploadManager()
+		public AlmevoUploadManager()
 		{
 			if (client == null)
 			{
