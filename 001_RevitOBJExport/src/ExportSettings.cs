@@ -2,9 +2,7 @@ using Autodesk.Revit;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Attributes;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Analysis;
 
 namespace RevitOBJExport
 {

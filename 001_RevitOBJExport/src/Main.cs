@@ -2,11 +2,8 @@ using Autodesk.Revit;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Attributes;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Analysis;
 
-using RevitOBJExport.Forms;
 using Autodesk.Revit.UI.Events;
 
 namespace RevitOBJExport
