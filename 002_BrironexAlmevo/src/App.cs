@@ -15,7 +15,6 @@ using Brironex.Almevo.User;
 using System.Diagnostics;
 using Brironex.Almevo.WebResponse;
 using Brironex.Almevo.Mixpanel;
-using Brironex.Almevo.Cleanup;
 using Brironex.Almevo.ExternalEvents;
 using Brironex.Almevo.Update;
 using System.Net.Security;

@@ -65,7 +65,7 @@ namespace Brironex.Almevo
         /// Default 3DView to be used for Export in all the docuents
         /// If such a view is not availbe it is created during initialization of the plugin
         /// </summary>
-        public const string DEFAULT_3D_VIEW = "Sentio";
+        public const string DEFAULT_3D_VIEW = "Almevo";
 
         /// <summary>
         /// convert millimeters into feet
@@ -372,7 +372,7 @@ namespace Brironex.Almevo
         }
 
         /// <summary>
-        /// Checks if a default 3DView named "Sentio" is present in the opened document
+        /// Checks if a default 3DView named "Almevo" is present in the opened document
         /// </summary>
         public static bool HasDefault3DView(Document document)
         {
@@ -385,7 +385,7 @@ namespace Brironex.Almevo
         }
 
         /// <summary>
-        /// Gets the default 3DView named "Sentio" in the opened document
+        /// Gets the default 3DView named "Almevo" in the opened document
         /// </summary>
         public static View3D GetDefault3DView(Document document)
         {

@@ -108,6 +108,7 @@ namespace Autodesk.Revit.DB
         BASEPOINT_NORTHSOUTH_PARAM = -1001397,
         BASEPOINT_ELEVATION_PARAM = -1001398,
         BASEPOINT_ANGLETON_PARAM = -1001399,
+        MODEL_GRAPHICS_STYLE = -1005113,
     }
 
     public partial class Parameter

@@ -4,17 +4,14 @@ using Autodesk.Revit.UI;
 using NLog;
 using NLog.LayoutRenderers;
 using RestSharp;
-using Brironex.Almevo.Revit;
 using Brironex.Almevo.User;
 using Brironex.Almevo.WebRequest;
 using Brironex.Almevo.WebResponse;
-using SentioUploader;
 using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Brironex.Almevo.Net;
 using Brironex.Upload;
 
 namespace Brironex.Almevo.Commands

@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Brironex.Almevo.Controller;
-using Brironex.Almevo.Revit;
 using Brironex.Almevo.User;
 
 namespace Brironex.Almevo.Commands
@@ -15,7 +14,7 @@ namespace Brironex.Almevo.Commands
         public bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories)
         {
             
-            return UserData.Instance.LoggedIn && applicationData.ActiveUIDocument != null && UserData.Instance._uploadStatus == UploadController.UploadStatus.IDLE;
+            return UserData.Instance.LoggedIn && applicationData.ActiveUIDocument != null && UserData.Instance.m_UploadStatus == UploadController.UploadStatus.IDLE;
         }
     }
 }

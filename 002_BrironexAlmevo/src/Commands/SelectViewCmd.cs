@@ -4,9 +4,7 @@ using Autodesk.Revit.UI;
 using NLog;
 using NLog.LayoutRenderers;
 using RestSharp;
-using Sentio.Documentation;
 using Brironex.Almevo.Controller;
-using Brironex.Almevo.Revit;
 using Brironex.Almevo.UI;
 using Brironex.Almevo.User;
 using Brironex.Almevo.WebRequest;
@@ -36,7 +34,7 @@ namespace Brironex.Almevo.Commands
             }
             UIDocument uIDocument = commandData.Application.ActiveUIDocument;
             Document document = commandData.Application.ActiveUIDocument.Document;
-            List<Element> all3DViews = Utils.GetAll3DViews(document);
+            List<string> all3DViews = Utils.GetAll3DViews(document);
             // With no 3D views there is nothing to pick, so the user is asked to create one first.
             if (all3DViews.Count <= 0)
             {

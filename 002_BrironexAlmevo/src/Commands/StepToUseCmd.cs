@@ -3,7 +3,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using NLog;
 using NLog.LayoutRenderers;
-using Brironex.Almevo.Revit;
 using Brironex.Almevo.UI;
 using System;
 using System.Diagnostics;

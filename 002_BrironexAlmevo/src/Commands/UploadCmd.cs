@@ -4,9 +4,7 @@ using Autodesk.Revit.UI;
 using NLog;
 using NLog.LayoutRenderers;
 using RestSharp;
-using Sentio.Documentation;
 using Brironex.Almevo.Controller;
-using Brironex.Almevo.Revit;
 using Brironex.Almevo.UI;
 using Brironex.Almevo.User;
 using Brironex.Almevo.WebRequest;
@@ -38,7 +36,7 @@ namespace Brironex.Almevo.Commands
             Document document = commandData.Application.ActiveUIDocument.Document;
 
             List<String> selectedViews = UserData.Instance.m_SelectedViews;
-            List<Element> all3DViews = Utils.GetAll3DViews(document);
+            List<string> all3DViews = Utils.GetAll3DViews(document);
 
             // The checks run in order: no 3D views, then no selected views, then upload.
             if (all3DViews.Count <= 0)

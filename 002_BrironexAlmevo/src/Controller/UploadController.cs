@@ -2,11 +2,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using NLog;
 using RestSharp;
-using SentioUploader;
-using Brironex.Almevo.Exceptions;
 using Brironex.Almevo.ExternalEvents;
 using Brironex.Almevo.Mixpanel;
-using Brironex.Almevo.Revit;
 using Brironex.Almevo.UI;
 using Brironex.Almevo.User;
 using Brironex.Almevo.WebRequest;
@@ -18,7 +15,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Windows.Interop;
 using Brironex.Upload;
-using Brironex.Almevo.Models;
 using Newtonsoft.Json;
 
 namespace Brironex.Almevo.Controller

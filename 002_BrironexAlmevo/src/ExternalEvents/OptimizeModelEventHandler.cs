@@ -72,6 +72,7 @@ namespace Brironex.Almevo.ExternalEvents
             requestID = string.Format("{0}_{1}", UserData.Instance.m_UserID, Utils.GetCurrentTimestamp());
 
             SendOptimizeModelRequest();
+            StartWebSocketConnection();
 
             // Polling begins only after the request is sent; lastTimestamp from a previous run, or
             // 0, sets when the first poll fires.

@@ -120,8 +120,7 @@ namespace Brironex.Almevo.ExternalEvents
             string fileToUpload = "";
 
             // Zipping and uploading run on a thread-pool thread, so the lambda touches the window
-            // only through calls marked for the UI thread. The exception is Close at the zip
-            // failure.
+            // only through calls marked for the UI thread.
             await Task.Run(async () =>
             {
                 usrDt.m_UploadStatus = Controller.UploadController.UploadStatus.ZIPPING;
@@ -130,7 +129,6 @@ namespace Brironex.Almevo.ExternalEvents
                 {
                     logger.Debug("Could not zip. Exiting...");
                     UploadTaskFailed();
-                    m_ProgressBarWindow.Close();
                     return;
                 }
 
