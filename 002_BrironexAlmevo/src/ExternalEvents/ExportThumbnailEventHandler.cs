@@ -32,6 +32,7 @@ namespace Brironex.Almevo.ExternalEvents
 
             Transaction trans2 = new Transaction(document, "ExportImage");
             trans2.Start();
+            ExportAndUploadThumbnail();
             FireUploadEvent();
             trans2.Commit();
             UserData.Instance.m_UploadStatus = Controller.UploadController.UploadStatus.EXPORTING_THUMBNAIL;

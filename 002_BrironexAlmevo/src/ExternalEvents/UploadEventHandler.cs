@@ -160,7 +160,7 @@ namespace Brironex.Almevo.ExternalEvents
             // This runs back on the captured context after the task completes, which includes the
             // failure paths inside the lambda. If cancellation happens before the task starts,
             // Task.Run cancels and the await throws, so this line is skipped.
-            this.currentTransaction.Commit();
+            this.currentTransaction?.Commit();
             this.currentTransaction = null;
         }
 
@@ -348,6 +348,7 @@ namespace Brironex.Almevo.ExternalEvents
             if (this.currentTransaction != null)
             {
                 this.currentTransaction.RollBack();
+                this.currentTransaction = null;
             }
             source.Cancel();
             m_ProgressBarWindow.StopOptimizationUI();
