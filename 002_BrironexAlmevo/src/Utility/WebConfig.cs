@@ -5,7 +5,9 @@ namespace Brironex.Almevo.Utility
     /// <summary>
     /// Addresses, key and names of the service's web API and optimiser. The service's address is a
     /// setting: ALMEVO_BASE_URL (e.g. http://127.0.0.1:5000) points every address at one server, so
-    /// runs and tests reach the stand-in; unset, the service's own servers are used.
+    /// runs and tests reach the stand-in; unset, the service's own servers are used. ALMEVO_SOCKET_URL
+    /// (e.g. ws://127.0.0.1:5001/socket) sets the optimiser's socket apart, as the stand-in serves it
+    /// on its own port.
     /// </summary>
     class WebConfig
     {
@@ -18,7 +20,8 @@ namespace Brironex.Almevo.Utility
         static readonly string OPTIMIZER = SETTING ?? "http://opt.optimizer.example";
         public static readonly string OPTIMIZE_URL = OPTIMIZER + "/optimize";
         public static readonly string OPTIMIZE_POLL_URL = OPTIMIZER + "/pollRequest";
-        public static readonly string OPTIMIZE_SOCKET_URL = "ws" + OPTIMIZER.Substring(4) + "/socket";
+        public static readonly string STOP_OPTIMIZATION_URL = OPTIMIZER + "/cancelRequest?";
+        public static readonly string OPTIMIZE_SOCKET_URL = Environment.GetEnvironmentVariable("ALMEVO_SOCKET_URL") ?? "ws" + OPTIMIZER.Substring(4) + "/socket";
 
         public const string API_KEY = "YOUR_API_KEY";
         public const string API_KEY_PARAM = "x-api-key";

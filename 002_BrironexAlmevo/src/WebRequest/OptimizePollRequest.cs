@@ -24,8 +24,7 @@ namespace Brironex.Almevo.WebRequest
 
         protected override string GetBaseURL()
         {
-            // The endpoint comes from shared configuration, unlike the cancel request, which uses
-            // a fixed URL.
+            // The endpoint comes from shared configuration.
             return WebConfig.OPTIMIZE_POLL_URL;
         }
 

@@ -14,7 +14,7 @@ namespace Brironex.Almevo.WebRequest
         /// The trailing "?" is part of the base, so the parameters appended after it form the query
         /// string.
         /// </summary>
-        private static string STOP_OPTIMIZATION_URL = "http://opt.optimizer.example/cancelRequest?";
+        private static string STOP_OPTIMIZATION_URL = WebConfig.STOP_OPTIMIZATION_URL;
         private static string REQUEST_ID = "request_id";
 
         private string requestId;
