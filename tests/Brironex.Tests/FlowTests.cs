@@ -1,4 +1,4 @@
-// Tests of the add-in's account and upload flows (jobs 4, 8, 9, 11) through its own requests, socket and
+// Tests of the add-in's account and upload flows (jobs 4, 5, 8, 9, 11) through its own requests, socket and
 // window-free handlers, against the stand-in server the tests start (TestServer) and its shipped data file
 // (almevo-data.json: ann@site.example/secret, org 7 with projects Tower (12, 1 model) and Depot (13, at the
 // limit of 3)). They share UserData.Instance, so they run in the "Add-in state" collection.
@@ -13,6 +13,7 @@ using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Brironex.Almevo;
+using Brironex.Almevo.Controller;
 using Brironex.Almevo.ExternalEvents;
 using Brironex.Almevo.Optimize;
 using Brironex.Almevo.Update;
@@ -133,6 +134,19 @@ public class FlowTests : IDisposable
     public void WrongPasswordEndsInTheErrorCallback()
     {
         Assert.False(Login("wrong").Ok);
+    }
+
+    // As GoogleLoginController.LoginUsingAccessCode: the service exchanges the code for its user; the login
+    // type is Google and, with no password, the login is not kept for a restart.
+    [Fact]
+    public void GoogleCodeExchangeLogsInTheCodesUser()
+    {
+        Assert.True(Run(new CSRFRequest()).Ok);
+        Assert.False(Run(new GoogleLoginRequest("unknown-code", "http://127.0.0.1:1/", "verifier")).Ok);
+        Assert.True(Run(new GoogleLoginRequest("google-code-ann", "http://127.0.0.1:1/", "verifier")).Ok);
+        Assert.Equal(("ann@site.example", LoginController.LoginType.GOOGLE), (user.m_Email, user.m_loginType));
+        Assert.True(user.LoggedIn);
+        Assert.False(new UserData().LoggedIn);
     }
 
     [Fact]
