@@ -113,16 +113,14 @@ namespace Brironex.Almevo.Controller
         {
             m_LoginController.ShowLoader(true);
             CSRFRequest csrfRequest = new CSRFRequest();
-            csrfRequest.Execute();
             GoogleLoginRequest loginRequest = new GoogleLoginRequest(authToken, redirectURI, code_verifier);
             loginRequest.OnRequestComplete += LoginSuccessful;
             loginRequest.OnReqestError += LoginFailed;
-            // The handler is attached after csrfRequest.Execute. This only works if completion is
-            // reported asynchronously.
             csrfRequest.OnRequestComplete += delegate (object token)
             {
                 loginRequest.Execute();
             };
+            csrfRequest.Execute();
         }
 
         void LoginSuccessful(WebResponse.LoginResponse response)

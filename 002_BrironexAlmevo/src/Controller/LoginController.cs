@@ -97,7 +97,6 @@ namespace Brironex.Almevo.Controller
             // The loader stays on until LoginSuccessful or LoginFailed hides it.
             ShowLoader(true);
             CSRFRequest csrfToken = new CSRFRequest();
-            csrfToken.Execute();
             LoginRequest request = new LoginRequest(email, password);
             request.OnRequestComplete += LoginSuccessful;
             request.OnReqestError += LoginFailed;
@@ -106,6 +105,7 @@ namespace Brironex.Almevo.Controller
             {
                 request.Execute();
             };
+            csrfToken.Execute();
         }
 
         public void LoginSuccessful(LoginResponse response)

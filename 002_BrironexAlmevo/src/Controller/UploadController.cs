@@ -109,13 +109,11 @@ namespace Brironex.Almevo.Controller
         private void GetOrganizationData()
         {
             GetProjectRequest request = new GetProjectRequest();
-            request.Execute();
-            // The handler is attached after Execute, so it only runs if completion is raised after
-            // this line.
             request.OnRequestComplete += delegate (GetProjectResponse response)
             {
                 OnProjectData();
             };
+            request.Execute();
         }
 
         private void OnProjectData()
@@ -137,10 +135,10 @@ namespace Brironex.Almevo.Controller
         {
             UserData.Instance.uploadStartTime = Utils.GetCurrentTimestamp();
             CanUploadRequest canUploadRequest = new CanUploadRequest();
-            canUploadRequest.Execute();
             // If allowed, the window starts the upload. Otherwise the limit alert and its
             // analytics event are shown.
             canUploadRequest.OnRequestComplete += CanUploadCompleted;
+            canUploadRequest.Execute();
         }
 
         public void UploadOnUIThread()

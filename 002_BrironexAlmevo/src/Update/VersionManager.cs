@@ -37,11 +37,9 @@ namespace Brironex.Almevo.Update
         {
             VersionRequest request = new VersionRequest();
 
+            request.OnRequestComplete += HandleVersionResponse;
             //Get current version limitations
             request.Execute();
-            // The handler is attached after Execute; a reply that finishes before this line is
-            // missed.
-            request.OnRequestComplete += HandleVersionResponse;
         }
 
         private void HandleVersionResponse(VersionResponse response)
