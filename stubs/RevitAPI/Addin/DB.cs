@@ -159,15 +159,12 @@ namespace Autodesk.Revit.DB
     public partial class ElementSet : IEnumerable
     {
         readonly List<Element> items = new List<Element>();
-        public void Insert(Element e) => items.Add(e);
-        public int Size => items.Count;
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
     public partial class CategorySet : IEnumerable
     {
         readonly List<Category> items = new List<Category>();
-        public void Insert(Category c) => items.Add(c);
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -184,10 +181,6 @@ namespace Autodesk.Revit.DB
 
         public Transaction(Document document) { this.document = document; }
         public Transaction(Document document, string name) { this.document = document; this.name = name; }
-
-        public string GetName() => name;
-        public TransactionStatus GetStatus() => status;
-        public bool HasStarted() => status == TransactionStatus.Started;
 
         public TransactionStatus Start() => Start(name);
 
@@ -331,7 +324,6 @@ namespace Autodesk.Revit.DB
     public partial class FamilyInstance : Element
     {
         public FamilySymbol Symbol { get; internal set; }
-        public XYZ Point { get; internal set; }
     }
 }
 
@@ -351,7 +343,7 @@ namespace Autodesk.Revit.Creation
             if (!symbol.IsActive) throw new RevitArgumentException("The type is not active.");
             return document.Add(new Autodesk.Revit.DB.FamilyInstance
             {
-                Id = new Autodesk.Revit.DB.ElementId(document.NextId()), Name = symbol.Name, Symbol = symbol, Point = location,
+                Id = new Autodesk.Revit.DB.ElementId(document.NextId()), Name = symbol.Name, Symbol = symbol,
                 Category = symbol.Category
             });
         }

@@ -30,10 +30,8 @@ namespace Autodesk.Revit.UI.Events
 
     public partial class ViewActivatingEventArgs : EventArgs
     {
-        internal ViewActivatingEventArgs(View current, View next) { CurrentActiveView = current; NewActiveView = next; }
+        internal ViewActivatingEventArgs(View current) { CurrentActiveView = current; }
         public View CurrentActiveView { get; }
-        public View NewActiveView { get; }
-        public Document Document => NewActiveView.Document;
     }
 }
 
@@ -86,7 +84,7 @@ namespace Autodesk.Revit.UI
     /// A handler the add-in asks the host to run. Raise only queues it (once, however often it is
     /// raised before it runs); the host runs it with its UIApplication when it next takes control.
     /// </summary>
-    public partial class ExternalEvent : IDisposable
+    public partial class ExternalEvent
     {
         internal static readonly List<ExternalEvent> pending = new List<ExternalEvent>();
         internal readonly IExternalEventHandler handler;
@@ -94,8 +92,6 @@ namespace Autodesk.Revit.UI
 
         public static ExternalEvent Create(IExternalEventHandler handler) =>
             new ExternalEvent(handler ?? throw new Autodesk.Revit.Exceptions.ArgumentException("handler is null"));
-
-        public bool IsPending { get { lock (pending) return pending.Contains(this); } }
 
         public ExternalEventRequest Raise()
         {
@@ -106,8 +102,6 @@ namespace Autodesk.Revit.UI
                 return ExternalEventRequest.Accepted;
             }
         }
-
-        public void Dispose() { lock (pending) pending.Remove(this); }
     }
 
     public partial class RevitCommandId
@@ -172,7 +166,7 @@ namespace Autodesk.Revit.UI
 
         internal static void ActivateView(Document doc, View view)
         {
-            viewActivating?.Invoke(null, new ViewActivatingEventArgs(doc.ActiveView, view));
+            viewActivating?.Invoke(null, new ViewActivatingEventArgs(doc.ActiveView));
             doc.ActiveView = view;
         }
 
@@ -223,8 +217,6 @@ namespace Autodesk.Revit.UI
             return cmd.Execute(new ExternalCommandData(this), ref message, new ElementSet());
         }
 
-        public Result RunCommand(PushButton button) => RunCommand(button.AssemblyName, button.ClassName, button.AvailabilityClassName);
-
         /// <summary>Starts the applications an .addin manifest registers (Assembly relative to the manifest).</summary>
         public UIControlledApplication LoadAddIns(string manifestPath)
         {
@@ -233,7 +225,6 @@ namespace Autodesk.Revit.UI
             {
                 string path = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(manifestPath)), (string)addIn.Element("Assembly"));
                 var app = (IExternalApplication)Activator.CreateInstance(Assembly.LoadFrom(path).GetType((string)addIn.Element("FullClassName"), true));
-                controlled.AddIns.Add(app);
                 if (app.OnStartup(controlled) != Result.Succeeded) throw new InvalidOperationException("The add-in did not start: " + addIn.Element("Name")?.Value);
             }
             return controlled;
@@ -247,10 +238,8 @@ namespace Autodesk.Revit.UI
         readonly Dictionary<string, List<RibbonPanel>> tabs = new Dictionary<string, List<RibbonPanel>>();
         internal UIControlledApplication(UIApplication host) { this.host = host; }
 
-        public List<IExternalApplication> AddIns { get; } = new List<IExternalApplication>();
         public ControlledApplication ControlledApplication { get; } = new ControlledApplication();
         public event EventHandler<ViewActivatingEventArgs> ViewActivating { add => host.ViewActivating += value; remove => host.ViewActivating -= value; }
-        public event EventHandler<IdlingEventArgs> Idling { add => host.Idling += value; remove => host.Idling -= value; }
 
         public void CreateRibbonTab(string tabName)
         {
@@ -265,8 +254,6 @@ namespace Autodesk.Revit.UI
             panels.Add(panel);
             return panel;
         }
-
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => new List<RibbonPanel>(tabs[tabName]);
     }
 
     public partial class RibbonPanel
@@ -285,7 +272,6 @@ namespace Autodesk.Revit.UI
         }
 
         public void AddSeparator() { }
-        public IList<RibbonItem> GetItems() => new List<RibbonItem>(items);
     }
 
     public abstract partial class RibbonItemData
@@ -310,13 +296,11 @@ namespace Autodesk.Revit.UI
         public string Name { get; internal set; }
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
-        public bool Enabled { get; set; } = true;
     }
 
     /// <summary>A ribbon button; LargeImage holds the image the add-in gives it (a WPF image source there).</summary>
     public partial class PushButton : RibbonItem
     {
-        ContextualHelp help;
         internal PushButton(PushButtonData data)
         {
             Name = data.Name; ItemText = data.Text; AssemblyName = data.AssemblyName; ClassName = data.ClassName;
@@ -326,22 +310,17 @@ namespace Autodesk.Revit.UI
         public string ClassName { get; }
         public string AvailabilityClassName { get; set; }
         public object LargeImage { get; set; }
-        public void SetContextualHelp(ContextualHelp contextualHelp) { help = contextualHelp; }
-        public ContextualHelp GetContextualHelp() => help;
+        public void SetContextualHelp(ContextualHelp contextualHelp) { }
     }
 
     public partial class ContextualHelp
     {
-        public ContextualHelp(ContextualHelpType helpType, string helpPath) { HelpType = helpType; HelpPath = helpPath; }
-        public ContextualHelpType HelpType { get; }
-        public string HelpPath { get; set; }
+        public ContextualHelp(ContextualHelpType helpType, string helpPath) { }
     }
 
-    /// <summary>A message to the user; there is no screen here, so Show writes it to the console and keeps it in Shown.</summary>
+    /// <summary>A message to the user; there is no screen here, so Show writes it to the console.</summary>
     public partial class TaskDialog
     {
-        public static readonly List<string> Shown = new List<string>();
-
         public TaskDialog(string title) { Title = title; }
         public string Title { get; }
         public string MainInstruction { get; set; }
@@ -353,7 +332,6 @@ namespace Autodesk.Revit.UI
         public TaskDialogResult Show()
         {
             string text = Title + ": " + MainInstruction + (string.IsNullOrEmpty(MainContent) ? "" : " " + MainContent);
-            lock (Shown) Shown.Add(text);
             Console.WriteLine(text);
             return TaskDialogResult.Close;
         }
