@@ -45,6 +45,7 @@ public class FlowTests : IDisposable
     {
         if (settings == null) File.Delete(Utils.GetSettingsPath()); else File.WriteAllText(Utils.GetSettingsPath(), settings);
         user.m_SelectedProject = null;
+        user.m_UploadStatus = UploadController.UploadStatus.IDLE;
     }
 
     // Runs a request as the add-in does and waits for its callback: (true, reply) or (false, default).
@@ -277,6 +278,23 @@ public class FlowTests : IDisposable
         var view = Utils.GetDefault3DView(doc);
         Assert.False(view.IsTemplate);
         Assert.Equal(3, Utils.GetAll3DViews(doc).Count);
+    }
+
+    // The first upload on a machine: nothing has made the export folder before the thumbnail export.
+    [Fact]
+    public void ExportThumbnailOnAFreshMachineGivesTheRecordItsThumbnail()
+    {
+        TakeRaised();
+        if (Directory.Exists(Utils.GetExportDirectory())) Directory.Delete(Utils.GetExportDirectory(), true);
+        UIApplication app = Open(NewModel(TestServer.Root));
+        user.ThumbnailName = null;
+        user.m_SelectedViews = new List<string> { "{3D}" };
+
+        new ExportThumbnailEventHandler().Execute(app);
+        Assert.StartsWith(AlmevoUploadManager.ORIGINAL_FILE_DIRECTORY, user.ThumbnailName);
+        string thumbnail = Utils.GetExportDirectory() + "\\" + user.ThumbnailName.Substring(AlmevoUploadManager.ORIGINAL_FILE_DIRECTORY.Length);
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(WaitStored(thumbnail)).Take(4));
+        Assert.Contains(TakeRaised(), h => h is CreateDefault3dViewEventHandler);
     }
 
     [Fact]

@@ -12,8 +12,8 @@ using System.IO;
 namespace Brironex.Almevo.ExternalEvents
 {
     /// <summary>
-    /// Switches to the first selected 3D view, raises the default 3D view event, and sets the
-    /// status to exporting the thumbnail.
+    /// Switches to the first selected 3D view, exports it as the model's thumbnail and uploads it,
+    /// raises the default 3D view event, and sets the status to exporting the thumbnail.
     /// </summary>
     class ExportThumbnailEventHandler : IExternalEventHandler
     {
@@ -55,6 +55,8 @@ namespace Brironex.Almevo.ExternalEvents
             string thumbnailsDirectory = Utils.GetExportDirectory();
             try
             {
+                // On a machine's first upload nothing has made the folder yet.
+                Utils.CreateExportDirectory();
                 path = Path.Combine(thumbnailsDirectory, pngname);
             }
             catch (IOException)

@@ -162,6 +162,11 @@ namespace Brironex.Almevo.ExternalEvents
             {
                 optimizeModelWindow.OnUIThread(() =>
                 {
+                    // The socket's final answer ends polling as a poll's does, so whichever comes
+                    // first is handled once.
+                    if (!subscribed)
+                        return;
+                    subscribed = false;
                     bool success = data.ResponseStatus.Equals("Success");
                     if (success)
                     {
@@ -410,11 +415,12 @@ namespace Brironex.Almevo.ExternalEvents
         }
 
         /// <summary>
-        /// Called from the window to cancel; the window is given the request id so it can stop the
-        /// job.
+        /// Called from the window to cancel: it ends polling, and the window is given the request id
+        /// so it can stop the job.
         /// </summary>
         public void Stop()
         {
+            subscribed = false;
             optimizeModelWindow.StopOptimizationUI(requestID);
         }
     }

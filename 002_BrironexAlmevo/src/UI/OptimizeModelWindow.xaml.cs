@@ -43,7 +43,8 @@ namespace Brironex.Almevo.UI
         }
 
         /// <summary>
-        /// Asks the optimiser to drop the job, marks the upload cancelled, tracks it and closes.
+        /// Asks the optimiser to drop the job, marks the upload cancelled, tracks it, closes and shows
+        /// the stopped notice; closing the notice sets the status back to IDLE.
         /// </summary>
         public void StopOptimizationUI(string requestId)
         {
@@ -56,6 +57,7 @@ namespace Brironex.Almevo.UI
                 props.Add("request_id", requestId);
                 MixPanelManager.GetInstance().TrackAsync(MixpanelEventName.OPTIMIZATION_CANCELLED, props);
                 Close();
+                StopOptimizationWindow.ShowNotice();
             });
         }
     }

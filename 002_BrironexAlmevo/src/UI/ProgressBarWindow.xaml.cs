@@ -42,7 +42,8 @@ namespace Brironex.Almevo.UI
         }
 
         /// <summary>
-        /// After a cancel: the upload is marked cancelled and the window closes.
+        /// After a cancel: the upload is marked cancelled, the window closes and the stopped notice
+        /// shows; closing the notice sets the status back to IDLE.
         /// </summary>
         public void StopOptimizationUI()
         {
@@ -50,6 +51,7 @@ namespace Brironex.Almevo.UI
             {
                 UserData.Instance.m_UploadStatus = UploadController.UploadStatus.UPLOAD_CANCELLED;
                 Close();
+                StopOptimizationWindow.ShowNotice();
             });
         }
     }
