@@ -16,6 +16,11 @@ namespace Brironex.Almevo.UI
             InitializeComponent();
         }
 
+        void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
         /// <summary>
         /// Shown without blocking, so Idling still runs and the cancelled run sees UPLOAD_CANCELLED.
         /// Closing it sets the status back to IDLE, which makes the commands available again.
