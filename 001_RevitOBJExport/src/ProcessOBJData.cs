@@ -247,8 +247,8 @@ namespace RevitOBJExport
                         if (exportSettings.TextureDir != "")
                         {
                             // When a texture directory is set, the bump file name is prefixed with
-                            // a fixed "textures\" folder rather than with TextureDir.
-                            mat.TexturePath = mat.TexturePath + @"textures\" + BumpPath;
+                            // TextureDir, the folder CollectTextures copies it into.
+                            mat.TexturePath = mat.TexturePath + exportSettings.TextureDir + @"\" + BumpPath;
                         }
                         else
                         {
@@ -953,17 +953,15 @@ namespace RevitOBJExport
             // geometry.
             for (int dd = 1; dd < arrDecalDupli.Length; dd++)
             {
-                // strIdentMat comes from the last ChangeCurrentMaterial call that resolved a real
-                // Material. For a decal pseudo-id no Material is found, so the name is left over
-                // from an earlier element.
-                if (arrDecalDupli[dd] == strIdentMat + "-" + strPoint0) { intDupliChk = 1; }
+                // The key is the decal's own name, which is also its material's name.
+                if (arrDecalDupli[dd] == element.Name + "-" + strPoint0) { intDupliChk = 1; }
             }
             if (intDupliChk == 0) documentAndMaterialIdToGeometries[documentAndMaterialId].Add(currentGeometry);
             // The key is recorded even when it is a duplicate, so the array grows by one slot for
             // every decal seen.
             arrCntDDupli++;
             Array.Resize(ref arrDecalDupli, arrCntDDupli);
-            arrDecalDupli[arrCntDDupli - 1] = strIdentMat + "-" + strPoint0;
+            arrDecalDupli[arrCntDDupli - 1] = element.Name + "-" + strPoint0;
 
         }
 
@@ -1035,12 +1033,12 @@ namespace RevitOBJExport
             intDupliChk = 0;
             for (int dd = 1; dd < arrDecalDupli.Length; dd++)
             {
-                if (arrDecalDupli[dd] == strIdentMat + "-" + strPoint0) { intDupliChk = 1; }
+                if (arrDecalDupli[dd] == element.Name + "-" + strPoint0) { intDupliChk = 1; }
             }
             if (intDupliChk == 0) documentAndMaterialIdToGeometries[documentAndMaterialId].Add(currentGeometry);
             arrCntDDupli++;
             Array.Resize(ref arrDecalDupli, arrCntDDupli);
-            arrDecalDupli[arrCntDDupli - 1] = strIdentMat + "-" + strPoint0;
+            arrDecalDupli[arrCntDDupli - 1] = element.Name + "-" + strPoint0;
 
 
         }

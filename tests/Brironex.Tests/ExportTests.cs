@@ -21,7 +21,7 @@ public class ExportTests
 
     class Result { public string Status, Dir; public string[] Obj, Mtl; }
 
-    static Result Export(string changes = "{}", double units = 1, bool flip = false, bool selected = false, int labels = 1, int labelId = 1, int tags = 1)
+    static Result Export(string changes = "{}", double units = 1, bool flip = false, bool selected = false, int labels = 1, int labelId = 1, int tags = 1, string textureDir = "textures")
     {
         string dir = Path.Combine(Path.GetTempPath(), "objexport-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -33,7 +33,7 @@ public class ExportTests
         string[] Read(string f) => File.Exists(Path.Combine(dir, f)) ? File.ReadAllLines(Path.Combine(dir, f)) : new string[0];
         // The code takes file names after the last backslash (Windows paths; MONO_IOMAP maps them).
         string status = RevitOBJExport.Main.ExportView3D(doc, doc.ActiveView as View3D, dir + @"\model.obj", units, 1, 8, flip,
-            true, selected, true, true, false, 1, "textures", labels, labelId, tags);
+            true, selected, true, true, false, 1, textureDir, labels, labelId, tags);
         return new Result { Status = status, Dir = dir, Obj = Read("model.obj"), Mtl = Read("model.mtl") };
     }
 
@@ -53,6 +53,15 @@ public class ExportTests
         Assert.Equal(new[] { "newmtl Brick", "Ka 0.0000 0.0000 0.0000", "Kd 1 0 0 1.0", "d 1.00", @"map_Kd textures\tex.png",
             "newmtl Glass", "Ka 0.0000 0.0000 0.0000", "Kd 0 0 1 1.0", "d 0.75" }, r.Mtl.Where(l => l != "" && !l.StartsWith("#")));
         Assert.True(File.Exists(Path.Combine(r.Dir, "textures", "tex.png")));
+    }
+
+    [Fact]
+    public void BumpMapIsNamedInTheChosenTextureFolder()
+    {
+        var r = Export("{ 'materials': [ { 'id': 10, 'name': 'Brick', 'color': [255, 0, 0], 'diffuse': { 'image': 'tex.png' }, 'bump': { 'image': 'tex.png' } } ] }", textureDir: "maps");
+        Assert.Contains(@"map_Kd maps\tex.png", r.Mtl);
+        Assert.Contains(@"map_bump maps\tex.png", r.Mtl);
+        Assert.True(File.Exists(Path.Combine(r.Dir, "maps", "tex.png")));
     }
 
     [Fact]
