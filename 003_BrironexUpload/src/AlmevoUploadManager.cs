@@ -73,17 +73,18 @@ namespace Brironex.Upload
 			return info.Exists;
 		}
 
-		public void MultipartUpload(string filePath, bool deleteFile = false)
+		public Task MultipartUpload(string filePath, bool deleteFile = false)
 		{
-			// The task is not awaited, so this returns before the upload ends and its exceptions
-			// are not seen here.
-			UploadFileAsync(filePath, deleteFile);
+			// Returns before the upload ends; the task tells when it ends and carries its
+			// exceptions.
+			return UploadFileAsync(filePath, deleteFile);
 		}
 
 		private static async Task UploadFileAsync(string filePath, bool deleteFile = false)
 		{
 			var shortFilename = Path.GetFileName(filePath);
 			var s3Path = ORIGINAL_FILE_DIRECTORY + shortFilename; 
+			bool uploaded = false;
 			try
 			{
 				TransferUtility fileTransferUtility = new TransferUtility(client);
@@ -99,12 +100,13 @@ namespace Brironex.Upload
 					CannedACL = S3CannedACL.PublicRead
 				};
 				await fileTransferUtility.UploadAsync(fileTransferUtilityRequest);
+				uploaded = true;
 			}
 			finally
 			{
-				// Runs whether the upload succeeded or threw, so a failed upload still removes the
-				// local file.
-				if (deleteFile)
+				// Runs whether the upload succeeded or threw, but removes the local file only once it
+				// is stored.
+				if (deleteFile && uploaded)
 				{
 					System.IO.File.Delete(filePath);
 				}

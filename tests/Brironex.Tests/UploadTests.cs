@@ -41,6 +41,15 @@ namespace Brironex.Tests
         }
 
         [Fact]
+        public async Task MultipartUpload_RefusedByTheStore_FailsAndKeepsTheLocalFile()
+        {
+            var file = TestServer.NewFile(1000);
+            Directory.CreateDirectory(Stored(file)); // a folder where the object goes: the store cannot write it
+            await Assert.ThrowsAnyAsync<System.Exception>(() => manager.MultipartUpload(file, deleteFile: true));
+            Assert.True(File.Exists(file));
+        }
+
+        [Fact]
         public async Task UploadAsync_AlreadyCancelled_ReturnsFalseAndStoresNothing()
         {
             var file = TestServer.NewFile(1000);
