@@ -246,7 +246,7 @@ namespace Brironex.Almevo
             loginLogoutButton = RibbonPanelLogin.AddItem(new PushButtonData("Login", "Login", assemblyLoc, typeof(Commands.LoginLogoutCmd).FullName)) as PushButton;
             loginLogoutButton.LargeImage = convertFromBitmap(Properties.Resources.login);
             loginLogoutButton.ToolTip = "Login into your Almevo account";
-            loginLogoutButton.SetContextualHelp(new ContextualHelp(ContextualHelpType.ChmFile, dir + "\\..\\Help.html"));
+            loginLogoutButton.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, dir + "\\..\\Help.html"));
 
             //*************************************************************
 
@@ -259,14 +259,14 @@ namespace Brironex.Almevo
             // The availability class is named by full type name as a string, so renaming or moving
             // that class without updating these strings breaks all four buttons that use it.
             pushButton3DView.AvailabilityClassName = "Brironex.Almevo.Commands.OtherCmdAvailablility";
-            pushButton3DView.SetContextualHelp(new ContextualHelp(ContextualHelpType.ChmFile, dir + "\\..\\Help.html"));
+            pushButton3DView.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, dir + "\\..\\Help.html"));
 
             RibbonPanel3DView.AddSeparator();
             PushButton pushButtonSelect3DView = RibbonPanel3DView.AddItem(new PushButtonData("Select3DView", "Select 3D Views", assemblyLoc, typeof(Commands.SelectViewCmd).FullName)) as PushButton;
             pushButtonSelect3DView.LargeImage = convertFromBitmap(Properties.Resources.scene);
             pushButtonSelect3DView.ToolTip = "Select 3D Views";
             pushButtonSelect3DView.AvailabilityClassName = "Brironex.Almevo.Commands.OtherCmdAvailablility";
-            pushButtonSelect3DView.SetContextualHelp(new ContextualHelp(ContextualHelpType.ChmFile, dir + "\\..\\Help.html"));
+            pushButtonSelect3DView.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, dir + "\\..\\Help.html"));
             //*************************************************************
 
             //Upload
@@ -276,7 +276,7 @@ namespace Brironex.Almevo
             pushButtonUploadView.LargeImage = convertFromBitmap(Properties.Resources.upload);
             pushButtonUploadView.ToolTip = "Upload the selected view of the model on Almevo";
             pushButtonUploadView.AvailabilityClassName = "Brironex.Almevo.Commands.OtherCmdAvailablility";
-            pushButtonUploadView.SetContextualHelp(new ContextualHelp(ContextualHelpType.ChmFile, dir + "\\..\\Help.html"));
+            pushButtonUploadView.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, dir + "\\..\\Help.html"));
             //*************************************************************
 
 
@@ -287,7 +287,7 @@ namespace Brironex.Almevo
             pushButtonAccessCode.LargeImage = convertFromBitmap(Properties.Resources.accesscode);
             pushButtonAccessCode.ToolTip = "Access code for Almevo GearVR application to view the model in virtual reality";
             pushButtonAccessCode.AvailabilityClassName = "Brironex.Almevo.Commands.OtherCmdAvailablility";
-            pushButtonAccessCode.SetContextualHelp(new ContextualHelp(ContextualHelpType.ChmFile, dir + "\\..\\Help.html"));
+            pushButtonAccessCode.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, dir + "\\..\\Help.html"));
             //*************************************************************
 
 
@@ -297,28 +297,38 @@ namespace Brironex.Almevo
             PushButton pushButtonAboutus = RibbonPanelAboutus.AddItem(new PushButtonData("AboutUs", "About Us", assemblyLoc, typeof(Commands.AboutUsCmd).FullName)) as PushButton;
             pushButtonAboutus.ToolTip = "About Almevo";
             pushButtonAboutus.LargeImage = convertFromBitmap(Properties.Resources.about_us);
-            pushButtonAboutus.SetContextualHelp(new ContextualHelp(ContextualHelpType.ChmFile, dir + "\\..\\Help.html"));
+            pushButtonAboutus.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, dir + "\\..\\Help.html"));
 
             //===========================================
             RibbonPanel RibbonPanelStepToUse = application.CreateRibbonPanel(CurrentRibbonPanel, "Instructions");
             PushButton pushButtonStepsToUse = RibbonPanelStepToUse.AddItem(new PushButtonData("StepsToUse", "Steps To Use", assemblyLoc, typeof(Commands.StepToUseCmd).FullName)) as PushButton;
             pushButtonStepsToUse.LargeImage = convertFromBitmap(Properties.Resources.Instructions);
             pushButtonStepsToUse.ToolTip = "How to use the plugin";
-            pushButtonStepsToUse.SetContextualHelp(new ContextualHelp(ContextualHelpType.ChmFile, dir + "\\..\\Help.html"));
+            pushButtonStepsToUse.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, dir + "\\..\\Help.html"));
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         /// <summary>
         /// Turns a resource bitmap into a WPF image for a ribbon button. The GDI handle from
-        /// GetHbitmap is never freed here, so each call, including every login and logout, leaves
-        /// one handle behind.
+        /// GetHbitmap is freed once the image is made.
         /// </summary>
         private BitmapSource convertFromBitmap(Bitmap bitmap)
         {
-            return Imaging.CreateBitmapSourceFromHBitmap(
-                          bitmap.GetHbitmap(),
-                          IntPtr.Zero,
-                          Int32Rect.Empty,
-                          BitmapSizeOptions.FromEmptyOptions());
+            IntPtr hBitmap = bitmap.GetHbitmap();
+            try
+            {
+                return Imaging.CreateBitmapSourceFromHBitmap(
+                              hBitmap,
+                              IntPtr.Zero,
+                              Int32Rect.Empty,
+                              BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
         }
 
         /// <summary>

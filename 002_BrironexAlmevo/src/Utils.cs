@@ -336,7 +336,7 @@ namespace Brironex.Almevo
               = new FilteredElementCollector(doc);
 
             IEnumerable<View3D> view3Ds
-              = collector.OfType<View3D>();
+              = collector.OfClass(typeof(View3D)).Cast<View3D>();
 
             // Revit 2019 needs filtering out the default template. 
             // Maybe it's stable to apply it to all versions here anyway. 

@@ -222,9 +222,12 @@ namespace Autodesk.Revit.DB
     /// <summary>Filters a document's elements; enumerates the ones that pass every filter applied.</summary>
     public partial class FilteredElementCollector : IEnumerable<Element>
     {
-        internal IEnumerable<Element> items;
-        public FilteredElementCollector(Document document) { items = document.elements.Values; }
-        public FilteredElementCollector OfClass(Type type) { items = items.Where(type.IsInstanceOfType).ToList(); return this; }
+        IEnumerable<Element> all;
+        bool filtered;
+        // As in the host, a collector yields its elements only once a filter is applied.
+        internal IEnumerable<Element> items => filtered ? all : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The collector does not have a filter applied.");
+        public FilteredElementCollector(Document document) { all = document.elements.Values; }
+        public FilteredElementCollector OfClass(Type type) { all = all.Where(type.IsInstanceOfType).ToList(); filtered = true; return this; }
         public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

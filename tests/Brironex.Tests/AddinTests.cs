@@ -86,6 +86,25 @@ public class AddinTests
         Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(View3D)).Count());
     }
 
+    // With the mannequin family file beside the add-in: the first run loads it, every run places one instance.
+    [Fact]
+    public void MannequinIsPlacedOnEveryRun()
+    {
+        string family = Path.Combine(Path.GetDirectoryName(typeof(App).Assembly.Location), "mannequin.rfa");
+        File.WriteAllText(family, "");
+        try
+        {
+            UIApplication app = OpenModel();
+            for (int run = 0; run < 2; run++)
+                Assert.Equal(Result.Succeeded, app.RunCommand(typeof(App).Assembly.Location, typeof(ScaleUploadCmd).FullName));
+            Assert.Equal(2, new FilteredElementCollector(app.ActiveUIDocument.Document).OfClass(typeof(FamilyInstance)).Count());
+        }
+        finally
+        {
+            File.Delete(family);
+        }
+    }
+
     [Fact]
     public void OtherCommandsNeedLoginDocumentAndNoUpload()
     {

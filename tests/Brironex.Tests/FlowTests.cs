@@ -13,8 +13,10 @@ using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Brironex.Almevo;
+using Brironex.Almevo.Commands;
 using Brironex.Almevo.Controller;
 using Brironex.Almevo.ExternalEvents;
+using Brironex.Almevo.Network;
 using Brironex.Almevo.Optimize;
 using Brironex.Almevo.Update;
 using Brironex.Almevo.User;
@@ -131,6 +133,54 @@ public class FlowTests : IDisposable
         Assert.True(Run(new LoginRequest("ann@site.example", "secret")).Ok);
     }
 
+    // The login button is available without a document; logged in, it logs out. The ribbon image swap
+    // that follows needs the add-in's ribbon and WPF, which do not run here.
+    [Fact]
+    public void LoginLogoutCommandLogsOutWithoutAnOpenDocument()
+    {
+        user.LoggedIn = true;
+        var app = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
+        Record.Exception(() => app.RunCommand(typeof(App).Assembly.Location, typeof(LoginLogoutCmd).FullName, typeof(LoginCommandAvaliablity).FullName));
+        Assert.False(user.LoggedIn);
+        Assert.False(new UserData().LoggedIn);
+    }
+
+    // The start-up's reachability check walks its URLs in order; a later check walks them again.
+    [Fact]
+    public void ReachabilityCheckWalksItsUrlsAgainOnTheNextCheck()
+    {
+        string path = "/reach-" + Guid.NewGuid().ToString("N");
+        int[] hits = new int[2];
+        Func<System.Net.HttpListenerContext, bool> route = ctx =>
+        {
+            int i = ctx.Request.Url.AbsolutePath == path + "0" ? 0 : ctx.Request.Url.AbsolutePath == path + "1" ? 1 : -1;
+            if (i >= 0) Interlocked.Increment(ref hits[i]);
+            return i >= 0;
+        };
+        var manager = NetworkManager.Instance();
+        var urls = typeof(NetworkManager).GetField("urls", BindingFlags.NonPublic | BindingFlags.Instance);
+        var index = typeof(NetworkManager).GetField("urlIndex", BindingFlags.NonPublic | BindingFlags.Instance);
+        object saved = urls.GetValue(manager);
+        AlmevoServer.Server.Routes.Add(route);
+        try
+        {
+            string server = "http://127.0.0.1:" + TestServer.Port;
+            urls.SetValue(manager, new List<string> { server + path + "0", server + path + "1" });
+            manager.CheckUrl();
+            // The second URL is asked for once the first completed; the walk ends when it completes too.
+            for (int i = 0; i < 100 && (hits[1] == 0 || (int)index.GetValue(manager) != 0); i++) Thread.Sleep(100);
+            Assert.Equal(0, (int)index.GetValue(manager));
+            manager.CheckUrl();
+            for (int i = 0; i < 100 && hits[1] < 2; i++) Thread.Sleep(100);
+            Assert.Equal(new[] { 2, 2 }, hits);
+        }
+        finally
+        {
+            AlmevoServer.Server.Routes.Remove(route);
+            urls.SetValue(manager, saved);
+        }
+    }
+
     [Fact]
     public void WrongPasswordEndsInTheErrorCallback()
     {
@@ -174,6 +224,8 @@ public class FlowTests : IDisposable
         Assert.True(ok);
         Assert.False(reply.IsAllowed);
         Assert.Contains("3 models", reply.Message);
+        // The token goes as a parameter: the path that is logged does not hold it.
+        Assert.DoesNotContain(user.m_ApiToken, new CanUploadRequest().GetRelativeURI());
         user.m_SelectedProject = org.Projects.Single(p => p.Name == "Tower");
         Assert.True(Run(new CanUploadRequest()).Reply.IsAllowed);
     }

@@ -64,8 +64,9 @@ namespace Brironex.Almevo.Commands
                 File.Delete(sourceFile);
                 return outputZipFile;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                logger.Debug("Model zipping failed:{0}", e.Message);
                 return null;
             }
         }
@@ -77,8 +78,9 @@ namespace Brironex.Almevo.Commands
                 logger.Debug("Native model uploading to AWS:{0}", fileToUpload);
                 AlmevoUploadManager manager = new AlmevoUploadManager();
                 bool status = false;
-                // The status stays false even when the upload succeeds.
-                manager.MultipartUpload(fileToUpload, true);
+                // Waits for the upload, so the status is true only once it is stored.
+                manager.MultipartUpload(fileToUpload, true).GetAwaiter().GetResult();
+                status = true;
                 logger.Debug("Native model uloaded to AWS.");
                 return status;
             }
@@ -158,7 +160,7 @@ namespace Brironex.Almevo.Commands
         private void GetProjectName()
         {
             string title = Path.GetFileNameWithoutExtension(document.PathName);
-            Regex rgx = new Regex("[^a-zA-Z0-9 -_]");
+            Regex rgx = new Regex("[^a-zA-Z0-9 _-]");
             title = rgx.Replace(title, "");
             Utils.InfoMsg(string.Format("Filename is {0}", title));
         }

@@ -22,7 +22,7 @@ namespace Brironex.Almevo.Commands
                 return Result.Succeeded;
             }
             UIDocument uIDocument = commandData.Application.ActiveUIDocument;
-            Document document = commandData.Application.ActiveUIDocument.Document;
+            Document document = uIDocument?.Document;
             LoginOrLogout();
             return Result.Succeeded;
         }

@@ -93,59 +93,57 @@ namespace Brironex.Almevo.Commands
 
             // If the mannequin family hasn't been loaded then load the family using the absolute path
             // from the Assemblies working directory
-            if (family == null)
+            if (family == null && !File.Exists(FamilyPath))
             {
-                if (!File.Exists(FamilyPath))
-                {
-                    Utils.ErrorMsg(
-                      string.Format("Please ensure that the sample table family file '{0}'"
-                        + " exists in '{1}'.", FamilyName, _family_folder));
+                Utils.ErrorMsg(
+                  string.Format("Please ensure that the sample table family file '{0}'"
+                    + " exists in '{1}'.", FamilyName, _family_folder));
 
-                    return;
-                }
+                return;
+            }
 
-                using (Transaction tx = new Transaction(doc))
-                {
-                    tx.Start("Load Family");
+            using (Transaction tx = new Transaction(doc))
+            {
+                tx.Start("Load Family");
+                if (family == null)
                     doc.LoadFamily(FamilyPath, out family);
 
-                    FamilySymbol fam_symbol = null;
+                FamilySymbol fam_symbol = null;
 
-                    // Only the first symbol is considered; it must be active before an instance
-                    // can be created from it.
-                    foreach (ElementId id in family.GetFamilySymbolIds())
-                    {
-                        fam_symbol = doc.GetElement(id) as FamilySymbol;
-                        if (fam_symbol.IsActive) { break; }
-                        fam_symbol.Activate();
-                        break;
-                    }
-
-                    // Placed at the model origin, which is where the zoom later looks.
-                    XYZ p = new XYZ(0, 0, 0);
-
-                    // Failures are written to the console only; the transaction still commits,
-                    // leaving the loaded family without an instance.
-                    try
-                    {
-                        familyInstance = doc.Create.NewFamilyInstance(
-                          p, fam_symbol, StructuralType.NonStructural);
-                    }
-                    catch (Autodesk.Revit.Exceptions.ModificationOutsideTransactionException ex)
-                    {
-                        Console.WriteLine(ex.Message);
-                    }
-                    catch (Autodesk.Revit.Exceptions.ArgumentException ex2)
-                    {
-                        Console.WriteLine(ex2.Message);
-                    }
-                    catch (Autodesk.Revit.Exceptions.InvalidOperationException ex3)
-                    {
-                        Console.WriteLine(ex3.Message);
-                    }
-
-                    tx.Commit();
+                // Only the first symbol is considered; it must be active before an instance
+                // can be created from it.
+                foreach (ElementId id in family.GetFamilySymbolIds())
+                {
+                    fam_symbol = doc.GetElement(id) as FamilySymbol;
+                    if (fam_symbol.IsActive) { break; }
+                    fam_symbol.Activate();
+                    break;
                 }
+
+                // Placed at the model origin, which is where the zoom later looks.
+                XYZ p = new XYZ(0, 0, 0);
+
+                // Failures are written to the console only; the transaction still commits,
+                // leaving the loaded family without an instance.
+                try
+                {
+                    familyInstance = doc.Create.NewFamilyInstance(
+                      p, fam_symbol, StructuralType.NonStructural);
+                }
+                catch (Autodesk.Revit.Exceptions.ModificationOutsideTransactionException ex)
+                {
+                    Console.WriteLine(ex.Message);
+                }
+                catch (Autodesk.Revit.Exceptions.ArgumentException ex2)
+                {
+                    Console.WriteLine(ex2.Message);
+                }
+                catch (Autodesk.Revit.Exceptions.InvalidOperationException ex3)
+                {
+                    Console.WriteLine(ex3.Message);
+                }
+
+                tx.Commit();
             }
         }
 

@@ -116,6 +116,7 @@ namespace Brironex.Almevo.Controller
             GoogleLoginRequest loginRequest = new GoogleLoginRequest(authToken, redirectURI, code_verifier);
             loginRequest.OnRequestComplete += LoginSuccessful;
             loginRequest.OnReqestError += LoginFailed;
+            csrfRequest.OnReqestError += LoginFailed;
             csrfRequest.OnRequestComplete += delegate (object token)
             {
                 loginRequest.Execute();

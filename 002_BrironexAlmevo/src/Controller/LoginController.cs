@@ -100,6 +100,7 @@ namespace Brironex.Almevo.Controller
             LoginRequest request = new LoginRequest(email, password);
             request.OnRequestComplete += LoginSuccessful;
             request.OnReqestError += LoginFailed;
+            csrfToken.OnReqestError += LoginFailed;
             // The login request only runs once the CSRF token has arrived.
             csrfToken.OnRequestComplete += delegate (object token)
             {

@@ -98,7 +98,7 @@ namespace Brironex.Almevo.ExternalEvents
             ids.Add(view3D.Id);
             option.SetViewsAndSheets(ids);
 
-            option.ExportRange = ExportRange.SetOfAllViewsAndSheets;
+            option.ExportRange = ExportRange.SetOfViews;
             option.ZoomType = ZoomFitType.FitToPage;
             // ViewName is not used for naming here; Upload rebuilds the path from the start time
             // and ImageExportOptions.GetFileName.
@@ -106,12 +106,13 @@ namespace Brironex.Almevo.ExternalEvents
 
             try
             {
-                // A failed export is swallowed, so Upload then looks for a file that may not
-                // exist.
+                // A failed export is written to the console, and Upload then looks for a file that
+                // may not exist.
                 document.ExportImage(option);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.WriteLine("Thumbnail export failed" + e.Message);
             }
             finally
             {

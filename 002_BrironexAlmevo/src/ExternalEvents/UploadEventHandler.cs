@@ -42,8 +42,8 @@ namespace Brironex.Almevo.ExternalEvents
         CancellationToken token;
 
         /// <summary>
-        /// Holds the transaction opened by Upload so that Stop can roll it back. It is null when no
-        /// upload is in progress.
+        /// Holds the transaction opened by Upload so that Stop can roll it back. It is null outside
+        /// the export.
         /// </summary>
         Transaction currentTransaction = null;
         /// <summary>
@@ -97,8 +97,8 @@ namespace Brironex.Almevo.ExternalEvents
         /// </summary>
         async void Upload()
         {
-            // The transaction is committed only after the background work returns normally. On an
-            // early return for an export failure, it is left started and is not committed.
+            // The transaction is committed once the export is done, still inside Execute (Revit's
+            // API context), and rolled back on an export failure.
             this.currentTransaction = new Transaction(this.document, "Upload to Almevo");
             this.currentTransaction.Start();
 
@@ -109,10 +109,14 @@ namespace Brironex.Almevo.ExternalEvents
             if (!Export())
             {
                 logger.Debug("Could not export. Exiting...");
+                this.currentTransaction.RollBack();
+                this.currentTransaction = null;
                 UploadTaskFailed();
                 return;
             }
             logger.Debug("Exported successfully");
+            this.currentTransaction.Commit();
+            this.currentTransaction = null;
 
             // The progress values used are 10, 20 and then 100, which suggests the argument is a
             // target percentage rather than a step.
@@ -157,11 +161,6 @@ namespace Brironex.Almevo.ExternalEvents
                 m_ProgressBarWindow.CloseOnUIThread();
                 optimizeHandler.Raise(fileToUpload);
             }, token);
-            // This runs back on the captured context after the task completes, which includes the
-            // failure paths inside the lambda. If cancellation happens before the task starts,
-            // Task.Run cancels and the await throws, so this line is skipped.
-            this.currentTransaction?.Commit();
-            this.currentTransaction = null;
         }
 
         public string GetName()

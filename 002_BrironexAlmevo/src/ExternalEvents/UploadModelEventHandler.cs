@@ -61,8 +61,9 @@ namespace Brironex.Almevo.ExternalEvents
                 File.Delete(tempFilePath);
                 return zipPath;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger.Debug("Model zipping failed:{0}", ex.Message);
                 return null;
             }
         }

@@ -45,14 +45,14 @@ namespace Brironex.Almevo.Mixpanel
         /// <param name="eventName"> Value are the constants defined at MixpanelEventName</param>
         /// <param name="prop"> Additional properties to be passed with the event</param>
         public void TrackAsync(string eventName, Dictionary<string, object> prop) {
-            // If prop is null, AddUserProp fills only a local new dictionary, and the event is
-            // then tracked with null properties.
-            AddUserProp(prop);
+            // If prop is null, AddUserProp makes a new dictionary, so the event still carries the
+            // user properties.
+            AddUserProp(ref prop);
             UserData userData = UserData.Instance;
             client.TrackAsync(eventName, userData.m_UserID, prop);
         }
 
-        private void AddUserProp(Dictionary<string, object> prop) {
+        private void AddUserProp(ref Dictionary<string, object> prop) {
             UserData userData = UserData.Instance;
             if(prop == null) {
                 prop = new Dictionary<string, object>();

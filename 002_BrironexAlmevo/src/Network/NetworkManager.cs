@@ -81,6 +81,10 @@ namespace Brironex.Almevo.Network
                 logger.Error("Pinging error: " + ex.Message);
                 networkIssueEvent.Raise();
             }
+            finally
+            {
+                pingSender.Dispose();
+            }
         }
 
         /// <summary>
@@ -101,11 +105,13 @@ namespace Brironex.Almevo.Network
 
         private void OnRequestComplete(object obj) {
             logger.Debug("Request complete :{0}", urls[urlIndex]);
-            // urlIndex is never reset, so once all URLs complete, later calls to CheckUrl index
-            // past the end of the list.
+            // Once all URLs complete, urlIndex goes back to the first, so a later CheckUrl starts
+            // the list again.
             urlIndex++;
             if (urlIndex < urls.Count) {
                 CheckUrl();
+            } else {
+                urlIndex = 0;
             }
         }
     }

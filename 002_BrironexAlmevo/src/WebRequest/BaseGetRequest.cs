@@ -90,6 +90,7 @@ namespace Brironex.Almevo.WebRequest
                 m_AsyncHandle = m_Client.ExecuteAsync<TResponse>(m_Request, (response) =>
                 {
                     CheckResponse(response.Data, (int)response.StatusCode, response.ResponseStatus, response.ErrorMessage);
+                    Dispose();
                 });
             }
             else
@@ -102,9 +103,9 @@ namespace Brironex.Almevo.WebRequest
                         SaveCookies(response);
                     }
                     CheckResponse(response.Content, (int)response.StatusCode, response.ResponseStatus, response.ErrorMessage);
+                    Dispose();
                 });
             }
-            Dispose();
         }
 
         private void AddCookies()
@@ -115,7 +116,7 @@ namespace Brironex.Almevo.WebRequest
 
         /// <summary>
         /// Takes the one cookie of each name. Two cookies with the same name make SingleOrDefault
-        /// throw.
+        /// throw; a name the response does not set keeps its stored value.
         /// </summary>
         void SaveCookies(IRestResponse response)
         {
@@ -129,8 +130,8 @@ namespace Brironex.Almevo.WebRequest
                 where x.Name == "XSRF-TOKEN"
                 select x;
 
-            UserData.Instance.m_LaravelSession = laravelCookie.SingleOrDefault().Value;
-            UserData.Instance.m_XSRFToken = xsrfCookie.SingleOrDefault().Value;
+            UserData.Instance.m_LaravelSession = laravelCookie.SingleOrDefault()?.Value ?? UserData.Instance.m_LaravelSession;
+            UserData.Instance.m_XSRFToken = xsrfCookie.SingleOrDefault()?.Value ?? UserData.Instance.m_XSRFToken;
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace Brironex.Almevo.WebRequest
     /// </summary>
     class CanUploadRequest : BaseGetRequest<CanUploadRequest, CanUploadResponse>
     {
-        static string API_TOKEN = "api_token=";
+        static string API_TOKEN = "api_token";
 
         public override Dictionary<string, string> GetHeaders()
         {
@@ -19,18 +19,16 @@ namespace Brironex.Almevo.WebRequest
 
         public override Dictionary<string, string> GetParameters()
         {
-            return null;
+            return new Dictionary<string, string>() { { API_TOKEN, User.UserData.Instance.m_ApiToken } };
         }
 
         public override string GetRelativeURI()
         {
             var userData = User.UserData.Instance;
-            // The token travels in the query string, e.g.
-            // api/v1/org/7/project/12/model_upload_available?api_token=abc. Values are
-            // concatenated without URL encoding.
+            // The token travels as a parameter, in the query string, so the path that is
+            // logged does not hold it, e.g. api/v1/org/7/project/12/model_upload_available.
             var uri = "api/v1/org/" + userData.GetOrgID() + "/project/" 
-                + userData.GetProjectID() + "/model_upload_available?"
-                + API_TOKEN + User.UserData.Instance.m_ApiToken;
+                + userData.GetProjectID() + "/model_upload_available";
             return uri;
         }
 

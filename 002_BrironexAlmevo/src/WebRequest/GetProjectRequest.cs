@@ -9,7 +9,7 @@ namespace Brironex.Almevo.WebRequest
     /// </summary>
     class GetProjectRequest : BaseGetRequest<GetProjectRequest, GetProjectResponse>
     {
-        static string API_TOKEN = "api_token=";
+        static string API_TOKEN = "api_token";
 
         public override Dictionary<string, string> GetHeaders()
         {
@@ -18,12 +18,12 @@ namespace Brironex.Almevo.WebRequest
 
         public override Dictionary<string, string> GetParameters()
         {
-            return null;
+            return new Dictionary<string, string>() { { API_TOKEN, UserData.Instance.m_ApiToken } };
         }
 
         public override string GetRelativeURI()
         {
-            return "api/v1/user/org_projects?" + API_TOKEN + UserData.Instance.m_ApiToken;
+            return "api/v1/user/org_projects";
         }
 
         /// <summary>

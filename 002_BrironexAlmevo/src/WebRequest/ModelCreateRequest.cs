@@ -11,7 +11,7 @@ namespace Brironex.Almevo.WebRequest
     /// </summary>
     class ModelCreateRequest : BaseGetRequest<ModelCreateRequest, ModelCreateResponse>
     {
-        static string API_TOKEN = "api_token=";
+        static string API_TOKEN = "api_token";
         private ModelData modelData;
 
         public ModelCreateRequest(ModelData modelData)
@@ -36,14 +36,15 @@ namespace Brironex.Almevo.WebRequest
                 {"metrics", modelData.Metrics.ToString(CultureInfo.InvariantCulture) },
                 {"up_axis", modelData.UpAxis.ToString() },
                 {"folder_path", modelData.FolderPath },
-                {"thumbnail", modelData.Thumbnail }
+                {"thumbnail", modelData.Thumbnail },
+                {API_TOKEN, UserData.Instance.m_ApiToken }
             };
         }
 
         public override string GetRelativeURI()
         {
             return "api/v1/org/" + UserData.Instance.GetOrgID() + "/project/" + modelData.ProjectId
-                + "/model?" + API_TOKEN + UserData.Instance.m_ApiToken;
+                + "/model";
         }
     }
 }

@@ -58,7 +58,7 @@ namespace Brironex.Almevo.WebRequest
         private void SendOptimizePollResponseEvent(string status)
         {
             Dictionary<string, object> event_data = new Dictionary<string, object>();
-            event_data.Add("description", "Optimization api called");
+            event_data.Add("description", "Optimization polling api response");
             event_data.Add("response_status", status);
             // This sends asynchronously, so polling does not wait on analytics delivery.
             MixPanelManager.GetInstance().TrackAsync("polling-api-response", event_data);

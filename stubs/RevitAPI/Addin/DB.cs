@@ -43,7 +43,7 @@ namespace Autodesk.Revit.DB
     public enum FitDirectionType { Horizontal, Vertical }
     public enum ImageFileType { BMP, JPEGLossless, PNG, TIFF }
     public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
-    public enum ExportRange { CurrentView, VisibleRegionOfCurrentView, SetOfViews, SetOfAllViewsAndSheets }
+    public enum ExportRange { CurrentView, VisibleRegionOfCurrentView, SetOfViews }
     public enum ZoomFitType { FitToPage, Zoom }
 
     public partial class Document
@@ -91,8 +91,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Writes one blank PNG per exported view, at the options' path with the view's name part inserted.</summary>
         public void ExportImage(ImageExportOptions options)
         {
-            var ids = options.ExportRange == ExportRange.SetOfViews || options.ExportRange == ExportRange.SetOfAllViewsAndSheets
-                ? options.views : new List<ElementId> { ActiveView?.Id };
+            var ids = options.ExportRange == ExportRange.SetOfViews ? options.views : new List<ElementId> { ActiveView?.Id };
             foreach (var id in ids)
             {
                 if (!(GetElement(id) is View)) throw new RevitArgumentException("The element is not a view.");
