@@ -1,4 +1,4 @@
-// Tests of 002 (the add-in) on the host stand-in: the saved login, the update rules, the Create View
+// Tests of the add-in (BrironexAlmevo) on the host stand-in: the saved login, the update rules, the Create View
 // command and the commands' availability. They share UserData.Instance and the settings file, so they
 // run in the "Add-in state" collection (one at a time); no test creates a window.
 using System;

@@ -1,4 +1,4 @@
-// Tests of 001 (RevitOBJExport): the OBJ export job through Main.ExportView3D, on the RevitAPI stand-in.
+// Tests of RevitOBJExport: the OBJ export job through Main.ExportView3D, on the RevitAPI stand-in.
 using System;
 using System.IO;
 using System.Linq;
