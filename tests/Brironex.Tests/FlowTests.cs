@@ -1,7 +1,7 @@
-// Tests of the add-in's account and upload flows (jobs 4, 5, 8, 9, 11) through its own requests, socket and
-// window-free handlers, against the stand-in server the tests start (TestServer) and its shipped data file
-// (almevo-data.json: ann@site.example/secret, org 7 with projects Tower (12, 1 model) and Depot (13, at the
-// limit of 3)). They share UserData.Instance, so they run in the "Add-in state" collection.
+// Tests of the add-in's account and upload flows (login, Google login, upload, VR code, update) through its
+// own requests, socket and window-free handlers, against the stand-in server the tests start (TestServer) and
+// its shipped data file (almevo-data.json: ann@site.example/secret, org 7 with projects Tower (12, 1 model)
+// and Depot (13, at the limit of 3)). They share UserData.Instance, so they run in the "Add-in state" collection.
 using System;
 using System.Collections;
 using System.Collections.Generic;
