@@ -353,30 +353,30 @@ namespace RevitOBJExport
             private Autodesk.Revit.DB.Transform GetProjectLocationTransform(int insertionPoint)
           {
             // Get base project point for current view
-               foreach (Autodesk.Revit.DB.BasePoint bindPoint in new FilteredElementCollector(mainDocument)
+               foreach (Autodesk.Revit.DB.BasePoint basePoint in new FilteredElementCollector(mainDocument)
                    .OfClass(typeof(Autodesk.Revit.DB.BasePoint)))
                {
 
                 // insertionPoint 0 selects the project base point (IsShared false), and any other
                 // value selects the survey point (IsShared true). The first matching BasePoint
                 // decides the result.
-                if (bindPoint.IsShared == (insertionPoint != 0))
+                if (basePoint.IsShared == (insertionPoint != 0))
                     {
                         // get relative angle from TopographySurface to Survey Point
                         ProjectPosition p = mainDocument.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
-                        double SurveyAngle = bindPoint.ParametersMap.Contains("Angle to True North") ? bindPoint.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM).AsDouble() : 0.0;
-                        // When the point's angle equals the negated project angle, Diff is false
+                        double basePointAngle = basePoint.ParametersMap.Contains("Angle to True North") ? basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM).AsDouble() : 0.0;
+                        // When the point's angle equals the negated project angle, hasRotation is false
                         // and both transforms drop their rotation, leaving only a translation.
-                        bool Diff = SurveyAngle != -p.Angle;
-                        SurveyAngle = -SurveyAngle;
-                        Autodesk.Revit.DB.Transform projTransform = GetTransformFromLocation(p.EastWest, p.NorthSouth, p.Elevation, Diff ? p.Angle : 0.0);
-                        Autodesk.Revit.DB.Transform surveyTransform = GetTransformFromLocation(bindPoint.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble(),
-                            bindPoint.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble(),
-                            bindPoint.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble(),
-                            Diff ? SurveyAngle : 0.0);
+                        bool hasRotation = basePointAngle != -p.Angle;
+                        basePointAngle = -basePointAngle;
+                        Autodesk.Revit.DB.Transform projTransform = GetTransformFromLocation(p.EastWest, p.NorthSouth, p.Elevation, hasRotation ? p.Angle : 0.0);
+                        Autodesk.Revit.DB.Transform basePointTransform = GetTransformFromLocation(basePoint.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble(),
+                            basePoint.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble(),
+                            basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble(),
+                            hasRotation ? basePointAngle : 0.0);
                         // Composing the project position with the inverse of the chosen point's
                         // location moves that point to the origin of the exported model.
-                        return projTransform * surveyTransform.Inverse;
+                        return projTransform * basePointTransform.Inverse;
                         
                     }
             }
@@ -441,9 +441,9 @@ namespace RevitOBJExport
 
                 // Non-ASCII characters are removed from the material name rather than replaced.
                 // For example, "Béton" becomes "Bton".
-                var culture = System.Text.Encoding.GetEncoding("us-ascii", new System.Text.EncoderReplacementFallback(string.Empty), new System.Text.DecoderExceptionFallback());
-                byte[] bytes = culture.GetBytes(materialElem.Name);
-                var materialName = culture.GetString(bytes);
+                var asciiEncoding = System.Text.Encoding.GetEncoding("us-ascii", new System.Text.EncoderReplacementFallback(string.Empty), new System.Text.DecoderExceptionFallback());
+                byte[] bytes = asciiEncoding.GetBytes(materialElem.Name);
+                var materialName = asciiEncoding.GetString(bytes);
 
                 exportedMaterial.Name = FormatMaterialName(materialName);
                 if (materialElem.Color.IsValid)

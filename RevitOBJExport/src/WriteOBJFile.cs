@@ -17,7 +17,7 @@ namespace RevitOBJExport
         private Dictionary<Tuple<Document, ElementId>, MaterialExport> documentAndMaterialIdToMaterialExport = new Dictionary<Tuple<Document, ElementId>, MaterialExport>();
         private ExportSettings exportSettings;
 
-        private int intTemp = 0;
+        private int intLastSeparator = 0;
         private int intCheck = 0;
         private long vertexOffset = 0L;
         private long normalOffset = 0L;
@@ -28,7 +28,7 @@ namespace RevitOBJExport
         private System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
         private string strMaterialName   = "";
-        private string strTemp           = "";
+        private string strMtlPath        = "";
 
         private string[] arrMatImages = new string[1];
         private int arrCntMImages = 1;
@@ -44,12 +44,12 @@ namespace RevitOBJExport
         public WriteOBJFile(
             Dictionary<Tuple<Document, ElementId>, MaterialExport> documentAndMaterialIdToMaterialExport,
             Dictionary<Tuple<Document, ElementId>, IList<GeometryExport>> documentAndMaterialIdToGeometries,
-            ExportSettings transOptions
+            ExportSettings exportSettings
         ) {
             this.documentAndMaterialIdToMaterialExport = documentAndMaterialIdToMaterialExport;
             this.documentAndMaterialIdToGeometries = documentAndMaterialIdToGeometries;
             sb.Capacity = 1048576;
-            exportSettings = transOptions;
+            this.exportSettings = exportSettings;
         }
 
         public String[] WriteGeometry(String filePath)
@@ -58,10 +58,10 @@ namespace RevitOBJExport
             // reach the file without an intermediate disk write.
             streamWriterG = new StreamWriter(filePath, false, Encoding.Default, 11048576);
 
-            // The MTL path is set here, before WriteOBJFileBegin reads strTemp for the mtllib
+            // The MTL path is set here, before WriteOBJFileBegin reads strMtlPath for the mtllib
             // line. The last four characters are replaced, so "model.obj" becomes "model.mtl". A
             // path shorter than four characters throws.
-            strTemp = filePath.Substring(0, filePath.Length - 4) + ".mtl";
+            strMtlPath = filePath.Substring(0, filePath.Length - 4) + ".mtl";
 
             strLastLabel = "";
 
@@ -94,8 +94,8 @@ namespace RevitOBJExport
             {
                 // WriteMaterials returns false only when the MTL file cannot be opened. Failures
                 // while writing a material are handled per material below.
-                strTemp = filePath.Substring(0, filePath.Length - 4) + ".mtl";
-                streamWriterM = new StreamWriter(strTemp);
+                strMtlPath = filePath.Substring(0, filePath.Length - 4) + ".mtl";
+                streamWriterM = new StreamWriter(strMtlPath);
               
             }
             catch
@@ -126,8 +126,8 @@ namespace RevitOBJExport
             {
                 // Only the file name goes into mtllib, so the MTL file has to sit beside the OBJ.
                 // With no backslash, LastIndexOf gives -1 and the whole string is kept.
-                intTemp = strTemp.LastIndexOf("\\");
-                streamWriterG.Write("mtllib " + strTemp.Substring(intTemp + 1) + "\n\n");
+                intLastSeparator = strMtlPath.LastIndexOf("\\");
+                streamWriterG.Write("mtllib " + strMtlPath.Substring(intLastSeparator + 1) + "\n\n");
             }
         }
 
