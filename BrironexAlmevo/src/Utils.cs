@@ -537,12 +537,12 @@ namespace Brironex.Almevo
                     // otherwise no rotation is used.
                     angleToTrueNorth = basePoint.ParametersMap.Contains("Angle to True North") ? basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM).AsDouble() : 0;
 
-                    bool isSameAngle = angleToTrueNorth != -position.Angle;
+                    bool hasRotation = angleToTrueNorth != -position.Angle;
                     angleToTrueNorth = -angleToTrueNorth;
                     // When the base point angle equals the negated project angle, both transforms
                     // are built with a rotation of 0.
-                    Transform transformToLatLon = GetTransformFromLocation(document, position.EastWest, position.NorthSouth, position.Elevation, isSameAngle ? position.Angle : 0);
-                    Transform transformFromBasePoint = GetTransformFromLocation(document, basePoint.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble(), basePoint.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble(), basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble(), isSameAngle ? angleToTrueNorth : 0);
+                    Transform transformToLatLon = GetTransformFromLocation(document, position.EastWest, position.NorthSouth, position.Elevation, hasRotation ? position.Angle : 0);
+                    Transform transformFromBasePoint = GetTransformFromLocation(document, basePoint.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble(), basePoint.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble(), basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble(), hasRotation ? angleToTrueNorth : 0);
                     // This maps from the base point's frame to the project location's frame. Revit
                     // multiplies right to left, so the inverse is applied first.
                     Transform deltaTransform = transformToLatLon * transformFromBasePoint.Inverse;
