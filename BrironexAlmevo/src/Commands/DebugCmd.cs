@@ -50,8 +50,8 @@ namespace Brironex.Almevo.Commands
                 string fileExt = Path.GetExtension(document.PathName);
                 string entryName = Utils.GetFileName(document.PathName) + fileExt;
                 string sourceFile = exportPath + fileExt;
-                // Copies rather than moves. The source model is left in place.
-                MoveTime(document.PathName, sourceFile);
+                // The source model is left in place.
+                TimedCopy(document.PathName, sourceFile);
                 // Will always overwrite if there is an existing file.
                 using (FileStream zipToOpen = new FileStream(outputZipFile, FileMode.Create))
                 {
@@ -103,12 +103,12 @@ namespace Brironex.Almevo.Commands
         /// Copies a file and logs the throughput in whole GB per hour. Integer division truncates,
         /// so anything below 1 GB/h logs 0.
         /// </summary>
-        public static void MoveTime(string source, string destination)
+        public static void TimedCopy(string source, string destination)
         {
 
             DateTime startTime = DateTime.Now;
 
-            FMove(source, destination);
+            CopyFile(source, destination);
 
             long fileSizeByte = new FileInfo(destination).Length;
 
@@ -122,7 +122,7 @@ namespace Brironex.Almevo.Commands
             logger.Debug($"{speed}GB/hour");
         }
 
-        private static void FMove(string source, string destination)
+        private static void CopyFile(string source, string destination)
         {
             // 2^19 = 524288 bytes, a 512 KiB buffer used for both streams and the copy loop.
             int bufferSize = (int)Math.Pow(2, 19);

@@ -49,7 +49,7 @@ namespace Brironex.Almevo.ExternalEvents
                 var tempFilePath = exportPath + extension;
                 // A copy is made rather than a move, so the original stays in place. The temporary
                 // copy is deleted only after the archive is closed.
-                FMove(document.PathName, tempFilePath); //For file name with special characters, zipping was not copying file
+                CopyFile(document.PathName, tempFilePath); //For file name with special characters, zipping was not copying file
                 using (var fileStream = new FileStream(zipPath, FileMode.Create))
                 {
                     using (var zip = new ZipArchive(fileStream, ZipArchiveMode.Create))
@@ -69,10 +69,10 @@ namespace Brironex.Almevo.ExternalEvents
         }
 
         /// <summary>
-        /// Despite the name, this streams a copy in 512 KiB (2^19 byte) chunks. FileShare.ReadWrite
+        /// Streams a copy in 512 KiB (2^19 byte) chunks. FileShare.ReadWrite
         /// lets it read the model while Revit still has the file open.
         /// </summary>
-        private static void FMove(string source, string destination)
+        private static void CopyFile(string source, string destination)
         {
             int bufferSize = (int)Math.Pow(2, 19);
             byte[] buffer = new byte[bufferSize];
