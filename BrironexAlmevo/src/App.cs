@@ -234,13 +234,13 @@ namespace Brironex.Almevo
             var dir = Utils.GetAssemblyDirectory();
 
             // Creating Ribbon Tab
-            string CurrentRibbonPanel = "Almevo™";
-            application.CreateRibbonTab(CurrentRibbonPanel);
+            string RibbonTabName = "Almevo™";
+            application.CreateRibbonTab(RibbonTabName);
 
             //*************************************************************
 
             //Login Button
-            RibbonPanel RibbonPanelLogin = application.CreateRibbonPanel(CurrentRibbonPanel, "Login");
+            RibbonPanel RibbonPanelLogin = application.CreateRibbonPanel(RibbonTabName, "Login");
             //===========================================
 
             loginLogoutButton = RibbonPanelLogin.AddItem(new PushButtonData("Login", "Login", assemblyLoc, typeof(Commands.LoginLogoutCmd).FullName)) as PushButton;
@@ -251,7 +251,7 @@ namespace Brironex.Almevo
             //*************************************************************
 
             //3D Views
-            RibbonPanel RibbonPanel3DView = application.CreateRibbonPanel(CurrentRibbonPanel, "3D Views");
+            RibbonPanel RibbonPanel3DView = application.CreateRibbonPanel(RibbonTabName, "3D Views");
             //====================================
             PushButton pushButton3DView = RibbonPanel3DView.AddItem(new PushButtonData("Create3DView", "Create View", assemblyLoc, typeof(Commands.Create3DViewCmd).FullName)) as PushButton;
             pushButton3DView.LargeImage = convertFromBitmap(Properties.Resources.startview);
@@ -270,7 +270,7 @@ namespace Brironex.Almevo
             //*************************************************************
 
             //Upload
-            RibbonPanel RibbonPanelUpload = application.CreateRibbonPanel(CurrentRibbonPanel, "Upload");
+            RibbonPanel RibbonPanelUpload = application.CreateRibbonPanel(RibbonTabName, "Upload");
             //====================================
             PushButton pushButtonUploadView = RibbonPanelUpload.AddItem(new PushButtonData("Upload", "Upload", assemblyLoc, typeof(Commands.UploadCmd).FullName)) as PushButton;
             pushButtonUploadView.LargeImage = convertFromBitmap(Properties.Resources.upload);
@@ -281,9 +281,9 @@ namespace Brironex.Almevo
 
 
             //Oculus VR
-            RibbonPanel RibbonPanelAcessCode = application.CreateRibbonPanel(CurrentRibbonPanel, "Oculus VR");
+            RibbonPanel RibbonPanelAccessCode = application.CreateRibbonPanel(RibbonTabName, "Oculus VR");
             //====================================
-            PushButton pushButtonAccessCode = RibbonPanelAcessCode.AddItem(new PushButtonData("Oculus VR", "Almevo VR application", assemblyLoc, typeof(Commands.AccessCodeCmd).FullName)) as PushButton;
+            PushButton pushButtonAccessCode = RibbonPanelAccessCode.AddItem(new PushButtonData("Oculus VR", "Almevo VR application", assemblyLoc, typeof(Commands.AccessCodeCmd).FullName)) as PushButton;
             pushButtonAccessCode.LargeImage = convertFromBitmap(Properties.Resources.accesscode);
             pushButtonAccessCode.ToolTip = "Access code for Almevo GearVR application to view the model in virtual reality";
             pushButtonAccessCode.AvailabilityClassName = "Brironex.Almevo.Commands.OtherCmdAvailablility";
@@ -292,7 +292,7 @@ namespace Brironex.Almevo
 
 
             //Helps
-            RibbonPanel RibbonPanelAboutus = application.CreateRibbonPanel(CurrentRibbonPanel, "Help You");
+            RibbonPanel RibbonPanelAboutus = application.CreateRibbonPanel(RibbonTabName, "Help You");
             //====================================
             PushButton pushButtonAboutus = RibbonPanelAboutus.AddItem(new PushButtonData("AboutUs", "About Us", assemblyLoc, typeof(Commands.AboutUsCmd).FullName)) as PushButton;
             pushButtonAboutus.ToolTip = "About Almevo";
@@ -300,7 +300,7 @@ namespace Brironex.Almevo
             pushButtonAboutus.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, dir + "\\..\\Help.html"));
 
             //===========================================
-            RibbonPanel RibbonPanelStepToUse = application.CreateRibbonPanel(CurrentRibbonPanel, "Instructions");
+            RibbonPanel RibbonPanelStepToUse = application.CreateRibbonPanel(RibbonTabName, "Instructions");
             PushButton pushButtonStepsToUse = RibbonPanelStepToUse.AddItem(new PushButtonData("StepsToUse", "Steps To Use", assemblyLoc, typeof(Commands.StepToUseCmd).FullName)) as PushButton;
             pushButtonStepsToUse.LargeImage = convertFromBitmap(Properties.Resources.Instructions);
             pushButtonStepsToUse.ToolTip = "How to use the plugin";

@@ -134,13 +134,13 @@ namespace Brironex.Almevo.Commands
                 {
                     Console.WriteLine(ex.Message);
                 }
-                catch (Autodesk.Revit.Exceptions.ArgumentException ex2)
+                catch (Autodesk.Revit.Exceptions.ArgumentException ex)
                 {
-                    Console.WriteLine(ex2.Message);
+                    Console.WriteLine(ex.Message);
                 }
-                catch (Autodesk.Revit.Exceptions.InvalidOperationException ex3)
+                catch (Autodesk.Revit.Exceptions.InvalidOperationException ex)
                 {
-                    Console.WriteLine(ex3.Message);
+                    Console.WriteLine(ex.Message);
                 }
 
                 tx.Commit();
@@ -169,8 +169,8 @@ namespace Brironex.Almevo.Commands
             {
                 // Create view
                 t.Start("Position camera");
-                View3D v3 = View3D.CreatePerspective(document, view3DFamilyType.Id);
-                v3.SetOrientation(vo);
+                View3D view3D = View3D.CreatePerspective(document, view3DFamilyType.Id);
+                view3D.SetOrientation(vo);
                 t.Commit();
             }
         }

@@ -152,9 +152,9 @@ namespace Brironex.Almevo.Controller
         /// <summary>
         /// ASCII encoding is enough because the verifier contains only base64url characters.
         /// </summary>
-        public static byte[] sha256(string inputStirng)
+        public static byte[] sha256(string inputString)
         {
-            byte[] bytes = Encoding.ASCII.GetBytes(inputStirng);
+            byte[] bytes = Encoding.ASCII.GetBytes(inputString);
             SHA256Managed sha256 = new SHA256Managed();
             return sha256.ComputeHash(bytes);
         }

@@ -67,8 +67,8 @@ namespace Brironex.Almevo.Controller
             InitWindow();
             UploadEventHandler handler = new UploadEventHandler();
             uploadEvent = ExternalEvent.Create(handler);
-            ExportThumbnailEventHandler handler1 = new ExportThumbnailEventHandler();
-            exportThumbEvent = ExternalEvent.Create(handler1);
+            ExportThumbnailEventHandler exportThumbnailEventHandler = new ExportThumbnailEventHandler();
+            exportThumbEvent = ExternalEvent.Create(exportThumbnailEventHandler);
         }
         
         /// <summary>

@@ -23,18 +23,18 @@ namespace Brironex.Almevo.ExternalEvents
         public void Execute(UIApplication app)
         {
             document = app.ActiveUIDocument.Document;
-            CreateDefault3dViewEventHandler uploadSuccessfulEventHandler = new CreateDefault3dViewEventHandler();
-            externalEvent = ExternalEvent.Create(uploadSuccessfulEventHandler);
+            CreateDefault3dViewEventHandler createDefault3dViewEventHandler = new CreateDefault3dViewEventHandler();
+            externalEvent = ExternalEvent.Create(createDefault3dViewEventHandler);
             // This assumes at least one selected view. An empty list throws here.
-            List<string> ids = UserData.Instance.m_SelectedViews;
-            View3D view = Utils.Find3DView(document, ids[0]);
+            List<string> selectedViews = UserData.Instance.m_SelectedViews;
+            View3D view = Utils.Find3DView(document, selectedViews[0]);
             app.ActiveUIDocument.RequestViewChange(view);
 
-            Transaction trans2 = new Transaction(document, "ExportImage");
-            trans2.Start();
+            Transaction trans = new Transaction(document, "ExportImage");
+            trans.Start();
             ExportAndUploadThumbnail();
             FireUploadEvent();
-            trans2.Commit();
+            trans.Commit();
             UserData.Instance.m_UploadStatus = Controller.UploadController.UploadStatus.EXPORTING_THUMBNAIL;
         }
 
@@ -99,11 +99,11 @@ namespace Brironex.Almevo.ExternalEvents
                 // ImageExportOptions generates for the view, which is why the path is rebuilt here
                 // instead of using opt.FilePath.
                 string thumbnailName = Path.GetFileNameWithoutExtension(filename) + ImageExportOptions.GetFileName(document, view.Id) + ".png";
-                string thmbnailPath = thumbnailsDirectory + "\\" + thumbnailName;
+                string thumbnailPath = thumbnailsDirectory + "\\" + thumbnailName;
                 // The thumbnail name is stored with the upload manager's original-file directory
                 // prefix. A failed upload below still leaves this value set.
                 UserData.Instance.ThumbnailName = AlmevoUploadManager.ORIGINAL_FILE_DIRECTORY + thumbnailName;
-                new AlmevoUploadManager().MultipartUpload(thmbnailPath, true);
+                new AlmevoUploadManager().MultipartUpload(thumbnailPath, true);
                 SendThumbnailUploadEvent();
             }
             catch (Exception ex)

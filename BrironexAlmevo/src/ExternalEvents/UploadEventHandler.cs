@@ -32,7 +32,7 @@ namespace Brironex.Almevo.ExternalEvents
         Document document;
         UIApplication uIApplication;
         ProgressBarWindow m_ProgressBarWindow;
-        StopOptimizationWindow m_StopOptimizatioWindow;
+        StopOptimizationWindow m_StopOptimizationWindow;
 
         ExternalEvent uploadSuccessfulEvent;
         ExternalEvent optimizeModelEvent;

@@ -19,8 +19,8 @@ namespace Brironex.Almevo.ExternalEvents
 
         public void Execute(UIApplication app)
         {
-            ExportViewThumbnailEventHandler uploadSuccessfulEventHandler = new ExportViewThumbnailEventHandler();
-            externalEvent = ExternalEvent.Create(uploadSuccessfulEventHandler);
+            ExportViewThumbnailEventHandler exportViewThumbnailEventHandler = new ExportViewThumbnailEventHandler();
+            externalEvent = ExternalEvent.Create(exportViewThumbnailEventHandler);
             ShowSuccessfulWindowModalUI();
         }
 
@@ -31,13 +31,13 @@ namespace Brironex.Almevo.ExternalEvents
 
         void ShowSuccessfulWindowModalUI()
         {
-            UploadSuccessful m_UploadSuccessful = new UploadSuccessful();
+            UploadSuccessful uploadSuccessfulWindow = new UploadSuccessful();
             IntPtr hwnd = Process.GetCurrentProcess().MainWindowHandle;
-            WindowInteropHelper wih = new WindowInteropHelper(m_UploadSuccessful);
+            WindowInteropHelper wih = new WindowInteropHelper(uploadSuccessfulWindow);
             wih.Owner = hwnd;
-            m_UploadSuccessful.ShowInTaskbar = false;
+            uploadSuccessfulWindow.ShowInTaskbar = false;
             // ShowDialog blocks, so the next event is raised only after the dialog is closed.
-            m_UploadSuccessful.ShowDialog();
+            uploadSuccessfulWindow.ShowDialog();
 
             externalEvent.Raise();
         }
