@@ -176,7 +176,7 @@ namespace Brironex.Almevo.Commands
             ViewOrientation3D ori = default3DView.GetOrientation();
             XYZ eyePosition = GetProjectLocationTransform(0).OfPoint(ori.EyePosition);
             // Converts feet to metres (1 ft = 0.3048 m).
-            eyePosition *= 0.30479999999999996;
+            eyePosition *= Utils._convertFoottoMeters;
             string eyeA = String.Concat(eyePosition.X, "|", eyePosition.Y, "|", eyePosition.Z);
             XYZ forward = ori.ForwardDirection.Normalize();
             double angle = Utils.AngleFromXAxis(forward.X, forward.Y);

@@ -51,9 +51,8 @@ namespace Brironex.Almevo.ExternalEvents
                             .FirstOrDefault(x => x.ViewFamily == ViewFamily.ThreeDimensional);
 
             View3D v3d = View3D.CreateIsometric(document, vft.Id);
-            // This name is the one CleanUp in the thumbnail handler searches for and deletes; both
-            // must match.
-            v3d.Name = "Almevo";
+            // The export looks this view up by name, and CleanUp in the thumbnail handler deletes it.
+            v3d.Name = Utils.DEFAULT_3D_VIEW;
             // Looks along +Y from the origin with +Z up.
             ViewOrientation3D viewOrientation3D = new ViewOrientation3D(viewCenter, viewDirection, upDirection);
             v3d.SetOrientation(viewOrientation3D);

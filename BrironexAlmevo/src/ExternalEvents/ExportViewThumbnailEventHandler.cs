@@ -91,7 +91,7 @@ namespace Brironex.Almevo.ExternalEvents
             };
 
             //This only works if the property is hidden. Entire Element. Details tab do it manually.
-            view3D.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE).Set(6);
+            view3D.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE).Set((int)DisplayStyle.Realistic);
 
             //Important because with 150DPI the model don't fit with the white background.
             List<ElementId> ids = new List<ElementId>();
@@ -147,7 +147,7 @@ namespace Brironex.Almevo.ExternalEvents
 
             // Deletes the helper view that CreateDefault3dViewEventHandler created, inside this
             // handler's transaction.
-            View3D refreshView = Utils.Find3DView(document, "Almevo");
+            View3D refreshView = Utils.Find3DView(document, Utils.DEFAULT_3D_VIEW);
             if(refreshView != null)
                 document.Delete(refreshView.Id);
         }
