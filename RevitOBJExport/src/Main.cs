@@ -82,8 +82,7 @@ namespace RevitOBJExport
                 exporter3D.ShouldStopOnError = false;
 
                 // Run the exporter.
-                Autodesk.Revit.DB.View view = view3D;
-                exporter3D.Export(view);
+                exporter3D.Export(view3D);
                 
             }
             catch

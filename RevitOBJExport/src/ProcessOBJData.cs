@@ -599,7 +599,6 @@ namespace RevitOBJExport
                 Document document = documentAndMaterialId.Item1;
                 ElementId materialId = documentAndMaterialId.Item2;
 
-                MaterialExport exportedMaterial = new MaterialExport();
                 Material materialElem = document.GetElement(materialId) as Material;
 
                 if (materialElem != null && materialElem.IsValidObject) {
@@ -647,8 +646,6 @@ namespace RevitOBJExport
                 {
                     return RenderNodeAction.Skip;
                 }
-
-                bool isStructural = IsElementStructural(element);
 
                 // Decals are written from their own geometry and then skipped, so the view's
                 // rendering of them is not exported twice.

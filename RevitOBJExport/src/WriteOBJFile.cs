@@ -186,8 +186,6 @@ namespace RevitOBJExport
                 strMaterialName = materialExport.Name;
             }
 
-            int totalPoints = geometries.Sum((GeometryExport item) => item.Points.Count);
-
             foreach (GeometryExport geometry in geometries)
             {
                 // With Labels set to 2, every geometry gets its own label from its Identity,
@@ -337,7 +335,6 @@ namespace RevitOBJExport
 
         private void WriteOBJGeometryMaps(int documentAndMaterialIdHash, MaterialExport materialExport, IList<GeometryExport> geometries)
         {
-            int totalPoints = geometries.Sum((GeometryExport item) => item.Points.Count);
             foreach (GeometryExport geometry in geometries)
             {
                 for (int iPoint = 0; iPoint < geometry.Uvs.Count; iPoint++)
@@ -395,7 +392,6 @@ namespace RevitOBJExport
                 }
             }
 
-            int triangleCount = geometries.Sum((GeometryExport item) => item.Indicies.Count) / 3;
             int pointCount = geometries.Sum((GeometryExport item) => item.Points.Count);
             int normalCount = geometries.Sum((GeometryExport item) => item.Normals.Count);
             if (pointCount == normalCount)
@@ -458,7 +454,6 @@ namespace RevitOBJExport
 
             foreach (var documentAndMaterialIdMaterial in documentAndMaterialIdToMaterialExport)
             {
-                int hashCode = documentAndMaterialIdMaterial.Key.GetHashCode();
                 var material = documentAndMaterialIdMaterial.Value;
                 // Without the selection option every material is eligible. With it, only names
                 // recorded when usemtl lines were written are included.
@@ -493,11 +488,9 @@ namespace RevitOBJExport
                         Array.Resize<string>(ref arrMatItems, arrCntMItems);
                         arrMatItems[arrCntMItems - 1] = material.Name;
 
-                        var fnme = material.Name;
-
                         if (exportSettings.replaceSpaces)
                         {
-                            streamWriterM.Write("\n" + "newmtl " + fnme + "\n");
+                            streamWriterM.Write("\n" + "newmtl " + material.Name + "\n");
                         }
                         else
                         {
