@@ -397,8 +397,6 @@ namespace Brironex.Almevo
             FilteredElementCollector elements = new FilteredElementCollector(doc)
               .OfClass(typeof(Family));
 
-            FilteredElementIterator i = elements.GetElementIterator();
-
             Family fam = null;
             // Finds a family whose name equals FamilyName exactly, so the match is case-sensitive;
             // if there are several, the last one wins.

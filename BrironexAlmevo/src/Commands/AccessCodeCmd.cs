@@ -27,10 +27,6 @@ namespace Brironex.Almevo.Commands
                 return Result.Succeeded;
             }
 
-            UIApplication app = commandData.Application;
-            UIDocument uidoc = app.ActiveUIDocument;
-            Document doc = app.ActiveUIDocument.Document;
-
             ShowModalUI();
             SendAccessCodeDlgEvent();
 

@@ -19,8 +19,6 @@ namespace Brironex.Almevo.Commands
                 App.Instance.RaiseUpdateEvent();
                 return Result.Succeeded;
             }
-            UIDocument uIDocument = commandData.Application.ActiveUIDocument;
-            Document document = commandData.Application.ActiveUIDocument.Document;
             // Posted commands run after this command returns, so the new perspective view appears
             // only once Execute has finished.
             RevitCommandId commandId = RevitCommandId.LookupPostableCommandId(PostableCommand.CreatePerspectiveView);

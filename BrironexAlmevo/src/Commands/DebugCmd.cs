@@ -30,7 +30,6 @@ namespace Brironex.Almevo.Commands
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            UIDocument uIDocument = commandData.Application.ActiveUIDocument;
             uIApplication = commandData.Application;
             document = commandData.Application.ActiveUIDocument.Document;
 

@@ -13,9 +13,6 @@ namespace Brironex.Almevo.Commands
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
 
         {
-            UIDocument uIDocument = commandData.Application.ActiveUIDocument;
-            Document document = commandData.Application.ActiveUIDocument.Document;
-
             return Result.Succeeded;
         }
     }

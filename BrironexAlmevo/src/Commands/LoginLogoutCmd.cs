@@ -21,8 +21,6 @@ namespace Brironex.Almevo.Commands
                 App.Instance.RaiseUpdateEvent();
                 return Result.Succeeded;
             }
-            UIDocument uIDocument = commandData.Application.ActiveUIDocument;
-            Document document = uIDocument?.Document;
             LoginOrLogout();
             return Result.Succeeded;
         }

@@ -78,7 +78,6 @@ namespace Brironex.Almevo.Commands
         {
             FilteredElementCollector collector
               = new FilteredElementCollector(doc).OfClass(typeof(Family));
-            collector.GetElementIterator();
 
             Family family = null;
             // Matching is exact and case-sensitive; when several families match, the last one

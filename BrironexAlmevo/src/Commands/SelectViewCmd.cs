@@ -32,7 +32,6 @@ namespace Brironex.Almevo.Commands
                 App.Instance.RaiseUpdateEvent();
                 return Result.Succeeded;
             }
-            UIDocument uIDocument = commandData.Application.ActiveUIDocument;
             Document document = commandData.Application.ActiveUIDocument.Document;
             List<string> all3DViews = Utils.GetAll3DViews(document);
             // With no 3D views there is nothing to pick, so the user is asked to create one first.

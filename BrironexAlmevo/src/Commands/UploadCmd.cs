@@ -32,7 +32,6 @@ namespace Brironex.Almevo.Commands
                 App.Instance.RaiseUpdateEvent();
                 return Result.Succeeded;
             }
-            UIDocument uIDocument = commandData.Application.ActiveUIDocument;
             Document document = commandData.Application.ActiveUIDocument.Document;
 
             List<String> selectedViews = UserData.Instance.m_SelectedViews;

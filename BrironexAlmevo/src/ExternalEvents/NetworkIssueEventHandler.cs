@@ -36,10 +36,6 @@ namespace Brironex.Almevo.ExternalEvents
 
         void ReportToSlack()
         {
-            var org = UserData.Instance.GetSelectedOrg();
-            if(org != null) {
-                string accessCode = org.AccessCode;
-            }
             // The message includes no organization or access code. The user ID is passed
             // separately.
             string crashMessage = string.Format("\nName:Some of the domain are blocked" + "\n" + "\nSource:Revit" + "\n");

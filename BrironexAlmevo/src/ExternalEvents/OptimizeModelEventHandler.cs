@@ -243,12 +243,8 @@ namespace Brironex.Almevo.ExternalEvents
 
         private WebData.ModelData ExtractModelData(string filePath)
         {
-            // A fixed en-US culture keeps number formatting independent of the user's locale.
-            CultureInfo invariantCulture = new CultureInfo("en-us");
-
             long projectId = UserData.Instance.GetProjectID();
             string exportPath = Utils.GetFileName(document.PathName);
-            string thumbPath = Utils.GetExportPath(document.PathName);
             string folderPath = exportPath + "/" + exportPath + ".obj";
             string originalFilePath = AlmevoUploadManager.ORIGINAL_FILE_DIRECTORY + Path.GetFileName(filePath);
             // Throws if the local file no longer exists.

@@ -185,7 +185,6 @@ namespace Brironex.Almevo.ExternalEvents
             }
 
             View3D view3D = Utils.GetDefault3DView(document);
-            var tempDir = Utils.GetTempPath();
             var exportPath = Utils.GetExportPath(document.PathName) + "\\" + filename;
             Directory.CreateDirectory(exportPath);
             var filepath = exportPath + "\\" + filename + ".obj";
