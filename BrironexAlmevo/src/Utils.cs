@@ -155,7 +155,7 @@ namespace Brironex.Almevo
             TaskDialog.Show(Caption, msg);
         }
 
-        public static void InfoMsg2(string instruction, string content)
+        public static void InfoMsg(string instruction, string content)
         {
             TaskDialog tDialog = new TaskDialog(Caption);
             tDialog.MainInstruction = instruction;

@@ -709,7 +709,7 @@ namespace RevitOBJExport
             Solid solid = geometryObject as Solid;
             if (solid != null)
             {
-                ExportSolid2(solid);
+                ExportSolidFaces(solid);
             }
         }
 
@@ -784,7 +784,7 @@ namespace RevitOBJExport
             }
         }
 
-        private void ExportSolid2(Solid solid)
+        private void ExportSolidFaces(Solid solid)
         {
             foreach (Face f in solid.Faces)
             {
