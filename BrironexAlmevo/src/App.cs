@@ -481,7 +481,7 @@ namespace Brironex.Almevo
             request.OnRequestComplete += (token) => {
                 var loginRequest = new LoginRequest("", "");
                 loginRequest.Execute();
-                loginRequest.OnRequestComplete += (LoginResponse) => {
+                loginRequest.OnRequestComplete += (response) => {
 
                 };
             };

@@ -167,7 +167,7 @@ namespace Brironex.Almevo.Commands
         {
             string fileName = GetFileName();
             string path = GetExportPath();
-            string nwc = String.Concat(fileName, "/", fileName, ".obj");
+            string objPath = String.Concat(fileName, "/", fileName, ".obj");
             CreateDefault3DView();
             View3D default3DView = Utils.Find3DView(document, "Sentio");
             // The "Sentio" view is looked up right after posting the default view command, which

@@ -96,17 +96,17 @@ namespace Brironex.Almevo.Controller
 
             // The loader stays on until LoginSuccessful or LoginFailed hides it.
             ShowLoader(true);
-            CSRFRequest csrfToken = new CSRFRequest();
+            CSRFRequest csrfRequest = new CSRFRequest();
             LoginRequest request = new LoginRequest(email, password);
             request.OnRequestComplete += LoginSuccessful;
             request.OnReqestError += LoginFailed;
-            csrfToken.OnReqestError += LoginFailed;
+            csrfRequest.OnReqestError += LoginFailed;
             // The login request only runs once the CSRF token has arrived.
-            csrfToken.OnRequestComplete += delegate (object token)
+            csrfRequest.OnRequestComplete += delegate (object token)
             {
                 request.Execute();
             };
-            csrfToken.Execute();
+            csrfRequest.Execute();
         }
 
         public void LoginSuccessful(LoginResponse response)

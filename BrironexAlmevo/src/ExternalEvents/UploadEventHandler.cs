@@ -104,8 +104,8 @@ namespace Brironex.Almevo.ExternalEvents
 
             SendUploadStartedEvent();
             logger.Debug("Upload triggered by user");
-            UserData usrDt = UserData.Instance;
-            usrDt.m_UploadStatus = Controller.UploadController.UploadStatus.EXPORTING;
+            UserData userData = UserData.Instance;
+            userData.m_UploadStatus = Controller.UploadController.UploadStatus.EXPORTING;
             if (!Export())
             {
                 logger.Debug("Could not export. Exiting...");
@@ -127,7 +127,7 @@ namespace Brironex.Almevo.ExternalEvents
             // only through calls marked for the UI thread.
             await Task.Run(async () =>
             {
-                usrDt.m_UploadStatus = Controller.UploadController.UploadStatus.ZIPPING;
+                userData.m_UploadStatus = Controller.UploadController.UploadStatus.ZIPPING;
                 fileToUpload = Zip(token);
                 if (fileToUpload == null)
                 {
@@ -137,7 +137,7 @@ namespace Brironex.Almevo.ExternalEvents
                 }
 
                 m_ProgressBarWindow.Increment(20);
-                usrDt.m_UploadStatus = Controller.UploadController.UploadStatus.UPLOADING;
+                userData.m_UploadStatus = Controller.UploadController.UploadStatus.UPLOADING;
                 long starttime = Utils.GetCurrentTimestamp();
                 // The upload gets the same token, so Stop can cancel it while it is in progress. A
                 // false return covers both a cancel and a failure.
@@ -157,7 +157,7 @@ namespace Brironex.Almevo.ExternalEvents
                     return;
                 }
                
-                usrDt.m_UploadStatus = Controller.UploadController.UploadStatus.OPTIMIZAING;
+                userData.m_UploadStatus = Controller.UploadController.UploadStatus.OPTIMIZAING;
                 m_ProgressBarWindow.CloseOnUIThread();
                 optimizeHandler.Raise(fileToUpload);
             }, token);

@@ -98,7 +98,7 @@ namespace Brironex.Almevo.Network
             request.Execute();
         }
 
-        private void OnRequestError(string obj) {
+        private void OnRequestError(string message) {
             // An error stops the chain, because only a completed request advances to the next URL.
             networkIssueEvent.Raise();
         }
